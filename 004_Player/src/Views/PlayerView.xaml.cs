@@ -1,0 +1,43 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using NAudio.Wave;
+using NAudio.CoreAudioApi;
+using Player.ViewModels;
+using Common.Interfaces;
+using Microsoft.Practices.ServiceLocation;
+
+namespace Player.Views
+{
+    public partial class PlayerView : UserControl
+    {
+        public PlayerView()
+        {
+            InitializeComponent();
+        }
+        
+        /// <summary>
+        /// Scrolls the grid so the selected burst stays visible, also when the selection is set
+        /// from code. It is skipped when the selection is cleared.
+        /// </summary>
+        private void Selection1List_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (bursts != null && bursts.SelectedItem != null)
+            {
+                bursts.ScrollIntoView(bursts.SelectedItem);
+            }
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+        }
+
+        /// <summary>
+        /// Reads the SaveRecordings check box straight from the view, not through a binding.
+        /// </summary>
+        public Boolean GetCheckboxValue()
+        {
+            return (Boolean)SaveRecordings.IsChecked;
+        }
+    }
+}
