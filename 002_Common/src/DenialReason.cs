@@ -8,6 +8,7 @@ namespace Common
     {
         None = 0,
         ServerError = 1,
+        WrongCredentials = 2,
         /// <summary>
         /// Unrecognized is -1 and is separate from the positive codes, so a plain cast of a server
         /// number may give a value not named here.

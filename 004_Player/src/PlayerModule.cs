@@ -6,7 +6,7 @@ using Prism.Regions;
 using Player.Views;
 using Player.ViewModels;
 using Common.Interfaces;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Player
 {

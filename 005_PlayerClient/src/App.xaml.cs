@@ -186,7 +186,7 @@ namespace PlayerClient
             {
                 ServiceLocator.Current.TryResolve<IErrorHandlerService>().DisplayMessage((Common.Properties.Resources.msg_error_occured, Common.Properties.Resources.msg_error_no_playback_device, Common.Properties.Resources.msg_connect_device));
                 logger.Error("Shutting down due to no playback device.");
-                RestartHelper.Shutdown(ShutdownReason.ErrorOccured);
+                RestartHelper.Shutdown(ShutdownReason.NO_DEVICE);
             }
             else
             {
@@ -212,7 +212,7 @@ namespace PlayerClient
 
             logger.Info("Shutting down due to no playback device.");
 
-            RestartHelper.Shutdown(ShutdownReason.ErrorOccured);
+            RestartHelper.Shutdown(ShutdownReason.NO_DEVICE);
         }
 
         protected override void OnExit(ExitEventArgs e)
@@ -233,7 +233,7 @@ namespace PlayerClient
                 ServiceLocator.Current.TryResolve<IErrorHandlerService>().DisplayMessage((Common.Properties.Resources.msg_attention, Common.Properties.Resources.msg_app_already_running, Common.Properties.Resources.msg_confirm_single_instance));
 
 
-                RestartHelper.Shutdown(ShutdownReason.ApplicationAlreadyRunning);
+                RestartHelper.Shutdown(ShutdownReason.MULTI_PROCESS);
             }
             else
             {
@@ -304,13 +304,13 @@ namespace PlayerClient
                 // WindowClosed is published before the restart so subscribers can react while the
                 // process is still alive.
                 ServiceLocator.Current.TryResolve<IEventAggregator>().GetEvent<WindowClosed>().Publish();
-                RestartHelper.Restart(RestartReason.LanguageChanged);
+                RestartHelper.Restart(RestartReason.LANGUAGE_CHANGE);
             }
             catch (Exception ex)
             {
                 logger.Error(ex);
                 ServiceLocator.Current.TryResolve<IEventAggregator>().GetEvent<WindowClosed>().Publish();
-                RestartHelper.Restart(RestartReason.LanguageChanged);
+                RestartHelper.Restart(RestartReason.LANGUAGE_CHANGE);
             }
 
         }
@@ -325,7 +325,7 @@ namespace PlayerClient
                 .GetEvent<WindowClosed>()
                 .Publish();
 
-            RestartHelper.Shutdown(ShutdownReason.RegularClose);
+            RestartHelper.Shutdown(ShutdownReason.WINDOW_CLOSED);
 
             
         }

@@ -98,7 +98,7 @@ namespace Authentication.Services {
                 logger.Info("Login request sent");
             } else {
                 // dispatch a command to let the system know that the login has failed with the specified reason
-                this.eventService.GetEvent<LoginFailed>().Publish(DenialReason.UDP_INIT_ERROR);
+                this.eventService.GetEvent<LoginFailed>().Publish(DenialReason.InvalidIP);
             }
         }
 
@@ -109,29 +109,29 @@ namespace Authentication.Services {
         /// </summary>
         /// <param name="response">The login result packet.</param>
         private void HandleLoginResult(ResponsePacket response) {
-            if (response.command == APICommands.MSG_LOGIN) {
+            if (response.command == APICommands.AUTHORIZE) {
                 var responsePacket = (AuthenticationResponsePacket)response;
                 if (response.RequestFailed() || response.RequestError()) {
                     // Log The login result
                     logger.Error("Login failed");
                     // Send invalid username or password error message
-                    if (response.status == status.MALFORMED)
-                        this.eventService.GetEvent<LoginFailed>().Publish(DenialReason.INVALID_AUTH_RESPONSE);
+                    if (response.status == status.failed)
+                        this.eventService.GetEvent<LoginFailed>().Publish(DenialReason.ServerError);
                     // Send incorrect username and password
-                    if (response.status == status.ERROR)
-                        this.eventService.GetEvent<LoginFailed>().Publish(DenialReason.INCORRECT_USER_PASS);
+                    if (response.status == status.error)
+                        this.eventService.GetEvent<LoginFailed>().Publish(DenialReason.WrongCredentials);
                 } else {
                     // The login was successful. Either restart for an upgrade
                     // or initialize everything and start the program.
                     if (responsePacket.should_upgrade) {
                         error_handler.DisplayMessage((Common.Properties.Resources.msg_attention, Common.Properties.Resources.msg_upgrade_from_server, Common.Properties.Resources.msg_confirm_upgrade));
-                        Common.Helpers.RestartHelper.Restart(Common.RestartReason.OUTDATED, "https://updates.example/installer/1.0.9.0/install1.0.9.0.exe");
+                        Common.Helpers.RestartHelper.Restart(Common.RestartReason.UPGRADE, responsePacket.download_url);
                     } else {
                         logger.Info("Handling login result");
 						// Save the token in storage for connectivity testing
 						this.storage.SaveToken(responsePacket.GetToken());
 						// Save server, IPRS and archiver data in storage
-						this.storage.SetServerAndIPRSVersions(responsePacket.server_version, responsePacket.iprs_version, responsePacket.archiver_ip, responsePacket.archiver_ip, responsePacket.archiver_port);
+						this.storage.SetServerAndIPRSVersions(responsePacket.server_version, responsePacket.iprs_version, responsePacket.archiver_ip, responsePacket.archiver_secondary_ip, responsePacket.archiver_port);
 						this.eventService.GetEvent<LoginAuthorized>().Publish();
 					}
                 }

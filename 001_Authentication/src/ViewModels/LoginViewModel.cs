@@ -149,16 +149,16 @@ namespace Authentication.ViewModels {
 				ResetErrors();
 				timer.Stop();
 				switch (reason) {
-					case DenialReason.INVALID_AUTH_RESPONSE:
+					case DenialReason.ServerError:
 						this.ServerError = true;
 						break;
-					case DenialReason.INCORRECT_USER_PASS:
+					case DenialReason.WrongCredentials:
 						this.Denied = true;
 						break;
-					case DenialReason.UDP_INIT_ERROR:
+					case DenialReason.InvalidIP:
 						this.ConnectionError = true;
 						break;
-					case DenialReason.UDP_GENERAL_ERROR:
+					case DenialReason.ServerUnresponsive:
 						this.ConnectionError = true;
 						break;
 					default:
@@ -171,7 +171,7 @@ namespace Authentication.ViewModels {
 			EventService.GetEvent<ResponseReceived>().Subscribe(packet => {
                 timer.Stop();
                 switch (packet.command) {
-                    case APICommands.MSG_SERVER_PROMPT:
+                    case APICommands.SERVER_PROMPT:
                         HandleServerPrompt(packet);
                         break;
                     default:
@@ -184,7 +184,7 @@ namespace Authentication.ViewModels {
 			});
             EventService.GetEvent<TimeoutInactivity>().Subscribe(() => {
                 logger.Info("Inactivity timeout.");
-                Restart(RestartReason.TIMEOUT, null);
+                Restart(RestartReason.INACTIVITY, null);
             });
 
 			EventService.GetEvent<ServerTimeoutModified>().Subscribe(() => {
@@ -262,7 +262,7 @@ namespace Authentication.ViewModels {
 			});
 
             ConfirmAutoSignOut = new DelegateCommand(() => {
-                Restart(RestartReason.AUTO_SIGN_OUT, null);
+                Restart(RestartReason.MULTI_LOGINS, null);
             });
 		}
 		private void Logout() {

@@ -1,4 +1,3 @@
-using Common.Events;
 using System;
 using System.Collections.Generic;
 using System.Windows.Markup;

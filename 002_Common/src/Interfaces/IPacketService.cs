@@ -13,6 +13,6 @@ namespace Common.Interfaces
         /// </summary>
         /// <param name="byte_stream">response byte array</param>
         /// <returns>an implementation of an IPacket</returns>
-        IPacket GetPacket(byte[] byte_stream);
+        ResponsePacket GetPacket(byte[] byte_stream);
     }
 }

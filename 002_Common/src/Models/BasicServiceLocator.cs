@@ -18,7 +18,7 @@ namespace Common.Models
             EventService = ServiceLocator.Current.TryResolve<IEventAggregator>();
         }
 
-        public object GetService<T>() where T: class
+        public T GetService<T>() where T: class
         {
            
             var service = ServiceLocator.Current.TryResolve<T>();

@@ -109,7 +109,7 @@ namespace Common.Models
 			return false;
 		}
 
-		public bool HandleErrors(status packet_status, Action server_error, Action request_failed)
+		public bool HandleErrors(status packet_status, Action server_error = null, Action request_failed = null)
 		{
 			switch (packet_status)
 			{

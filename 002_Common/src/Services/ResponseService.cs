@@ -7,7 +7,6 @@ using System.Composition;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
-using static Common.Models.DSServerCreateSessionPacket;
 
 namespace Common.Services
 {

@@ -109,6 +109,8 @@ namespace Common.Services
                 string save_password = data["Settings"]["password"];
                 string save_multifile = data["Settings"]["save_multifile"];
                 string save_audio = data["Settings"]["save_audio"];
+                string save_server_nonce = data["Settings"]["server_nonce"];
+                string save_archiver_nonce = data["Settings"]["archiver_nonce"];
                 string default_folder = "C:\\Recordings-Player";
                 Console.WriteLine(">> default folder from ini: " + data["Settings"]["audio_path"]);
                 string save_path = data["Settings"]["audio_path"];
@@ -125,6 +127,8 @@ namespace Common.Services
                 else { SetIsSaveMultifile(true); }
                 if (save_audio != null) { this.save_audio = bool.Parse(save_audio); }
                 else { SetIsSaveAudio(false); }
+                if (save_server_nonce != null) { server_encryption_key = save_server_nonce; }
+                if (save_archiver_nonce != null) { archiver_encryption_key = save_archiver_nonce; }
             }
             catch (Exception e)
             {

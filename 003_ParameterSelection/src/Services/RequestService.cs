@@ -88,7 +88,7 @@ namespace ParameterSelection.Services
             p.SetSessionType(type);
             // Group sessions address the given recipient; any other type uses the session id as
             // the recipient.
-            if (type == SESSION_TYPE.GROUP)
+            if (type == SESSION_TYPE.PRIVATE_GROUP)
                 p.SetRecipientID(recipient_id);
             else
                 p.SetRecipientID(session_id);

@@ -70,10 +70,11 @@ namespace ParameterSelection.ViewModels
 
       // setup Types combo
       Types = new ObservableCollection<SESSION_TYPE>(new List<SESSION_TYPE>
-        { SESSION_TYPE.ALL, SESSION_TYPE.SDR, SESSION_TYPE.AUDIO, SESSION_TYPE.DATA, SESSION_TYPE.RECORD, SESSION_TYPE.RAW });
+        { SESSION_TYPE.ANY, SESSION_TYPE.OTHER, SESSION_TYPE.CONFERENCE, SESSION_TYPE.RADIO, SESSION_TYPE.ADHOC, SESSION_TYPE.PRIVATE_GROUP,
+          SESSION_TYPE.ONE_TO_ONE, SESSION_TYPE.GR_BROADCAST, SESSION_TYPE.BROADCAST });
       // setup priority combo
-      Priorities = new ObservableCollection<SESSION_PRIORITY>(new List<SESSION_PRIORITY>{ SESSION_PRIORITY.NONE, SESSION_PRIORITY.INCOMPLETE, SESSION_PRIORITY.PARTIAL,
-        SESSION_PRIORITY.NEW, SESSION_PRIORITY.IN_PROGRESS, SESSION_PRIORITY.COMPLETE});
+      Priorities = new ObservableCollection<SESSION_PRIORITY>(new List<SESSION_PRIORITY>{ SESSION_PRIORITY.ANY, SESSION_PRIORITY.NONE, SESSION_PRIORITY.LOW,
+        SESSION_PRIORITY.NORMAL, SESSION_PRIORITY.HIGH, SESSION_PRIORITY.URGENT, SESSION_PRIORITY.EMERGENCY});
       
       storage = (IStorageService)service_locator.GetService<IStorageService>();
       EventService = (IEventAggregator)service_locator.GetService<IEventAggregator>();
@@ -550,21 +551,21 @@ namespace ParameterSelection.ViewModels
 
       switch (packet.command)
       {
-        case APICommands.GetSessions:
+        case APICommands.GET_ALL_SESSIONS:
           HandleSessionInfo(packet);
           break;
-        case APICommands.GetSessionsByDates:
+        case APICommands.GET_SESSIONS_BY_DATES:
           HandleSessionsByDates(packet);
           break;
-        case APICommands.GetAllBurstsByDatesCombined:
+        case APICommands.GET_ALL_BURSTS_SESSION:
           HandleAllBursts(packet);
           isLoading = false;
           break;
-        case APICommands.GetAllBurstsByDates:
+        case APICommands.GET_BURSTS_BY_USER:
           HandleAllBursts(packet);
           isLoading = false;
           break;
-        case APICommands.GetSessionsByUser:
+        case APICommands.GET_SESSIONS_BY_USER:
           HandleSessionsByUser(packet);
           break;
         default:
@@ -755,8 +756,7 @@ namespace ParameterSelection.ViewModels
     #region Filters
 
     /// <summary>
-    /// Priority index 0 is NONE and returns every stored session. PARTIAL also matches ACTIVE,
-    /// which has no entry of its own in Priorities.
+    /// Priority index 0 is ANY and returns every stored session.
     /// </summary>
     private ObservableCollection<BasicSessionInfo> FilterSessionsByPriority()
     {
@@ -768,24 +768,11 @@ namespace ParameterSelection.ViewModels
       else
       {
         SESSION_PRIORITY priority = Priorities[SelectedPriorityIndex];
-        if (priority == SESSION_PRIORITY.PARTIAL)
+        foreach (BasicSessionInfo session in storage.GetAllSessions())
         {
-          foreach (BasicSessionInfo session in storage.GetAllSessions())
+          if (session.session_priority == priority)
           {
-            if (session.session_priority == SESSION_PRIORITY.ACTIVE || session.session_priority == SESSION_PRIORITY.PARTIAL)
-            {
-              filter_sessions.Add(session);
-            }
-          }
-        }
-        else
-        {
-          foreach (BasicSessionInfo session in storage.GetAllSessions())
-          {
-            if (session.session_priority == priority)
-            {
-              filter_sessions.Add(session);
-            }
+            filter_sessions.Add(session);
           }
         }
 
@@ -797,8 +784,7 @@ namespace ParameterSelection.ViewModels
     }
 
     /// <summary>
-    /// Here AUDIO covers several recorded kinds, not only AUDIO. Any other type besides SDR and
-    /// NONE gives an empty result.
+    /// Type index 0 is ANY and returns every stored session.
     /// </summary>
     private ObservableCollection<BasicSessionInfo> FilterSessionsByType()
     {
@@ -809,37 +795,11 @@ namespace ParameterSelection.ViewModels
       }
       else
       {
-        if (selectedType == SESSION_TYPE.SDR)
+        foreach (BasicSessionInfo session in storage.GetAllSessions())
         {
-          foreach (BasicSessionInfo session in storage.GetAllSessions())
+          if (session.session_type == selectedType)
           {
-            if (session.session_type == SESSION_TYPE.SDR)
-            {
-              filter_sessions.Add(session);
-            }
-          }
-        }
-        else if (selectedType == SESSION_TYPE.AUDIO)
-        {
-          foreach (BasicSessionInfo session in storage.GetAllSessions())
-          {
-            if (session.session_type == SESSION_TYPE.AUDIO || session.session_type == SESSION_TYPE.RECORD ||
-                session.session_type == SESSION_TYPE.PLAYBACK || session.session_type == SESSION_TYPE.DATA ||
-                session.session_type == SESSION_TYPE.RAW || session.session_type == SESSION_TYPE.COMBINED)
-            {
-              filter_sessions.Add(session);
-            }
-          }
-        }
-
-        else if (SelectedType == SESSION_TYPE.NONE)
-        {
-          foreach (BasicSessionInfo session in storage.GetAllSessions())
-          {
-            if (session.session_type == SESSION_TYPE.NONE)
-            {
-              filter_sessions.Add(session);
-            }
+            filter_sessions.Add(session);
           }
         }
         logger.Info("Filtered sessions according to type: " + selectedType.ToString());
@@ -851,8 +811,7 @@ namespace ParameterSelection.ViewModels
     }
 
     /// <summary>
-    /// Type filter first, then priority. RECORD also matches COMBINED, and PARTIAL also matches
-    /// ACTIVE, as in FilterSessionsByPriority. With type index 0 only the priority filter is
+    /// Type filter first, then priority. With type index 0 only the priority filter is
     /// applied.
     /// </summary>
     private ObservableCollection<BasicSessionInfo> FilterSessions()
@@ -866,52 +825,18 @@ namespace ParameterSelection.ViewModels
       }
       else
       {
-        if (selectedType == SESSION_TYPE.RECORD)
+        foreach (BasicSessionInfo session in storage.GetAllSessions())
         {
-          foreach (BasicSessionInfo session in storage.GetAllSessions())
+          if (session.session_type == selectedType)
           {
-            if (session.session_type == SESSION_TYPE.RECORD || session.session_type == SESSION_TYPE.COMBINED )
-            {
-              filter_sessions.Add(session);
-            }
-          }
-        }
-        else
-        {
-          foreach (BasicSessionInfo session in storage.GetAllSessions())
-          {
-            if (session.session_type == selectedType)
-            {
-              filter_sessions.Add(session);
-            }
+            filter_sessions.Add(session);
           }
         }
 
-        // The COMPLETE, NEW, IN_PROGRESS and INCOMPLETE branches all keep an exact match; every
-        // other priority ends in the PARTIAL/ACTIVE branch.
         if (SelectedPriorityIndex != 0)
         {
           SESSION_PRIORITY priority = Priorities[SelectedPriorityIndex];
-          if (priority == SESSION_PRIORITY.COMPLETE)
-          {
-            temp_cache = new ObservableCollection<BasicSessionInfo>(filter_sessions.Where((sess) => sess.session_priority == priority));
-          }
-          else if (priority == SESSION_PRIORITY.NEW)
-          {
-            temp_cache = new ObservableCollection<BasicSessionInfo>(filter_sessions.Where((sess) => sess.session_priority == priority));
-          }
-          else if (priority == SESSION_PRIORITY.IN_PROGRESS)
-          {
-            temp_cache = new ObservableCollection<BasicSessionInfo>(filter_sessions.Where((sess) => sess.session_priority == priority));
-          }
-          else if (priority == SESSION_PRIORITY.INCOMPLETE)
-          {
-            temp_cache = new ObservableCollection<BasicSessionInfo>(filter_sessions.Where((sess) => sess.session_priority == priority));
-          }
-          else
-          {
-            temp_cache = new ObservableCollection<BasicSessionInfo>(filter_sessions.Where((sess) => (sess.session_priority == SESSION_PRIORITY.PARTIAL || sess.session_priority == SESSION_PRIORITY.ACTIVE)));
-          }
+          temp_cache = new ObservableCollection<BasicSessionInfo>(filter_sessions.Where((sess) => sess.session_priority == priority));
 
           return temp_cache;
         }

@@ -79,7 +79,7 @@ namespace Player.Models
             // reported through the error handler rather than thrown.
             if (!streamStarted)
             {
-                errorHandler.HandleStartStreamError(FailReason.STREAM_FAILURE);
+                errorHandler.HandleStartStreamError(FailReason.ServerUnresponsive);
                 logger.Error($"Stream error...");
             }
             else
@@ -127,7 +127,7 @@ namespace Player.Models
             
             if (!streamStarted)
             {
-                errorHandler.HandleStartStreamError(FailReason.STREAM_FAILURE);
+                errorHandler.HandleStartStreamError(FailReason.ServerUnresponsive);
                 logger.Error($"Stream error...");
             }
             else

@@ -173,7 +173,7 @@ namespace Player.Services
                 // so AddAudio drops every packet.
                 if (!streamStarted)
                 {
-                    errorHandler.HandleStartStreamError(FailReason.PLAYER_FAIL);
+                    errorHandler.HandleStartStreamError(FailReason.ServerUnresponsive);
                     logger.Error("Stream error...");
                 }
                 else
@@ -203,7 +203,7 @@ namespace Player.Services
 
                 if (!streamStarted)
                 {
-                    errorHandler.HandleStartStreamError(FailReason.PLAYER_FAIL);
+                    errorHandler.HandleStartStreamError(FailReason.ServerUnresponsive);
                     logger.Error("Stream error...");
                 }
                 else

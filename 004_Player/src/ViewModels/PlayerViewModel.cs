@@ -206,7 +206,7 @@ namespace Player.ViewModels
         {
             switch (packet.command)
             {
-                case Common.APICommands.PLAYBACK_REQUEST:
+                case Common.APICommands.STREAM:
                     if (packet.RequestError())
                     {
                         ResetPlayer();
@@ -225,7 +225,7 @@ namespace Player.ViewModels
                     isLoading = false;
                     break;
 
-                case Common.APICommands.BURSTS_REQUEST:
+                case Common.APICommands.BURSTS_STREAM:
                     if (packet.RequestFailed() || packet.RequestError())
                     {
                         ResetPlayer();
@@ -236,13 +236,6 @@ namespace Player.ViewModels
                         logger.Error("Burst stream failed.");
                     }
                     isLoading = false;
-                    break;
-
-                // These replies leave the loading state as it is; any command not listed here
-                // clears it.
-                case Common.APICommands.SWITCH:
-                case Common.APICommands.BURST_PLAYBACK_REQUEST:
-                case Common.APICommands.SESSION_CREATE:
                     break;
 
                 default:
@@ -454,7 +447,7 @@ namespace Player.ViewModels
                 IsPlaying = false;
                 audio_player.SetSession(s);
                 SaveAudio = storage.GetIsSaveAudio();
-                SaveOptionLocal = storage.GetIsSaveMultifile() ? RadioOptions.Multiple : RadioOptions.Single;
+                SaveOptionLocal = storage.GetIsSaveMultifile() ? RadioOptions.MultiFile : RadioOptions.SingleFile;
                 isLoading = false;
                 logger.Info("Session set, ready to play.");
             }

@@ -5,7 +5,7 @@ using NAudio.Wave;
 using NAudio.CoreAudioApi;
 using Player.ViewModels;
 using Common.Interfaces;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Player.Views
 {
