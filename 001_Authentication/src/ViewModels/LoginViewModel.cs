@@ -210,7 +210,10 @@ namespace Authentication.ViewModels {
             Application.Current.Dispatcher.Invoke(new System.Action(() => {
                 PromptView dialog = new PromptView
                 {
-                    DataContext = this
+                    DataContext = this,
+                    action_text = resultPacket.prompt == PROMPT.MULTIPLE_LOGINS
+                        ? Common.Properties.Resources.msg_error_multiple_logins : Common.Properties.Resources.msg_error_sign_off,
+                    confirm_action = Common.Properties.Resources.msg_error_return_to_login
                 };
                 dialog.ShowDialog();
             }));

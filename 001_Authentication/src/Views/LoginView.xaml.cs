@@ -34,5 +34,11 @@ namespace Authentication.Views {
         private void Button_Click_1(object sender, RoutedEventArgs e) {
             this.WindowState = WindowState.Minimized;
         }
+
+        // PasswordBox.Password cannot be bound, so the box itself goes to the view model.
+        private void password_PasswordChanged(object sender, RoutedEventArgs e) {
+            if (this.DataContext is LoginViewModel lvm)
+                ((ICommand)lvm.PasswordChangedCommand).Execute(password);
+        }
     }
 }

@@ -39,10 +39,11 @@ namespace ParameterSelection.Services
 
         private void ExecuteRequest(RequestPacket packet)
         {
-            // The published number is the one stamped on this packet below, because the increment
-            // happens after.
-            this.eventService.GetEvent<PendingRequest>().Publish(sequence_id);
+            // HideViews stops a playing stream, whose stop request publishes PendingRequest(0), so it
+            // goes first. The published number is the one stamped on this packet below, because the
+            // increment happens after.
             this.eventService.GetEvent<HideViews>().Publish();
+            this.eventService.GetEvent<PendingRequest>().Publish(sequence_id);
             logger.Info("Request: " + packet.Print());
             // Each send, retries included, takes a fresh number, so a retried packet never reuses
             // its old one.

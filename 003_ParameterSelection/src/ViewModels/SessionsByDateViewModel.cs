@@ -41,7 +41,6 @@ namespace ParameterSelection.ViewModels
 
     public SessionsByDateViewModel(string title, UserControl view) : base(title, view)
     {
-      View.DataContext = this;
       NoSessions = true;
       NoSessionData = true;
       NoTypeSelected = true;
@@ -83,6 +82,8 @@ namespace ParameterSelection.ViewModels
       logger.Info("Successfully loaded");
 
       Sessions = new ObservableCollection<BasicSessionInfo>();
+      // Last, so the view reads the lists above, which raise no change.
+      View.DataContext = this;
     }
 
     public ObservableCollection<SESSION_TYPE> Types { get; private set; }
@@ -888,6 +889,24 @@ namespace ParameterSelection.ViewModels
         NoSessions = true;
         isLoading = false;
       });
+
+      EventService.GetEvent<LoadMoreAudio>().Subscribe(LoadMoreBursts);
+    }
+
+    /// <summary>
+    /// Asks for the session's next bursts from its next_start_time; HandleAllBursts publishes the
+    /// session again, also when no more records are found.
+    /// </summary>
+    private void LoadMoreBursts(Session session)
+    {
+      next_record = true;
+      DateTime endDate = GetEndDate();
+      if (ByUser)
+        requestService.GetBurstsByUser(storage.GetToken(), session.session_id, session.session_type,
+          session.receiver_id, session.next_start_time, GetMilliseconds(endDate), Users[SelectedUserIndex].user_id);
+      else
+        requestService.GetBurstsFromOneSessionRecord(storage.GetToken(), session.session_id, session.session_type,
+          session.next_start_time, GetMilliseconds(endDate), session.receiver_id);
     }
 
     protected void GetAllUsers()

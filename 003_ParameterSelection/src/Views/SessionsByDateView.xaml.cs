@@ -74,6 +74,18 @@ namespace ParameterSelection.Views
 
         }
 
+        /// <summary>
+        /// A click on a row (not on a header or the scroll bar) asks the view model to load that
+        /// session. The row is already selected by then, so SelectedSession is set.
+        /// </summary>
+        private void SessionsByDate_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            if (e.OriginalSource is DependencyObject source && ItemsControl.ContainerFromElement(SessionsByDate, source) is DataGridRow)
+            {
+                (DataContext as ViewModels.SessionsByDateViewModel)?.OnSessionClickCommand.Execute();
+            }
+        }
+
         //Only show results where the name contains the search text
         //This become a problem with unique IDs, so an OR condition is set so as to only look at IDs
         //if the session name does not contain the search string, but the ID does

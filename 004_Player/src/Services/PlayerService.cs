@@ -226,6 +226,7 @@ namespace Player.Services
             logger.Info("Audio request: " + packet.Print());
             // Also used with (0, 0) by Stop to clear the stream on the server side.
             streamStarted = streamer.RequestAudio(packet);
+            stream_timer.Start();
         }
 
         public void BurstAudioRequest(ulong time_start, ulong time_end)
@@ -249,6 +250,7 @@ namespace Player.Services
             logger.Info("Bursts audio request: " + packet.Print());
 
             streamStarted = streamer.RequestAudio(packet);
+            stream_timer.Start();
         }
 
         public void DownloadBurstRequest(ulong time_start, ulong time_end)
@@ -327,6 +329,7 @@ namespace Player.Services
                         WriteToBinaryFile(packet.audio);
                         SaveChannelAudio(packet.audio);
                         waveProvider.AddSamples(packet.audio, 0, packet.audio.Length);
+                        packet_counter++;
                     }
 
                 }

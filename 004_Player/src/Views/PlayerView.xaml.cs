@@ -28,8 +28,13 @@ namespace Player.Views
             }
         }
 
+        /// <summary>
+        /// Wired to the row buttons. Click runs before the button's command, so selecting the
+        /// button's burst here makes CurrentBurst the row the button sits in.
+        /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
+            bursts.SelectedItem = ((FrameworkElement)sender).DataContext;
         }
 
         /// <summary>

@@ -93,8 +93,12 @@ namespace PlayerClient.Views
             WindowState = WindowState.Normal;
         }
 
-        private void Window_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        /// <summary>
+        /// Wired to PreviewMouseDown and PreviewKeyDown: any input restarts the inactivity countdown.
+        /// </summary>
+        private void Window_PreviewMouseDown(object sender, InputEventArgs e)
         {
+            ((ViewModels.MainWindowViewModel)DataContext).StartInactivityTimer.Execute();
         }
 
         /// <summary>
