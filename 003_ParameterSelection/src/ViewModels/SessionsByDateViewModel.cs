@@ -826,13 +826,7 @@ namespace ParameterSelection.ViewModels
       }
       else
       {
-        foreach (BasicSessionInfo session in storage.GetAllSessions())
-        {
-          if (session.session_type == selectedType)
-          {
-            filter_sessions.Add(session);
-          }
-        }
+        filter_sessions = FilterSessionsByType();
 
         if (SelectedPriorityIndex != 0)
         {
