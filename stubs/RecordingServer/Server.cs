@@ -20,7 +20,7 @@ namespace RecordingServer
     {
         public const uint Control = 30101995, Audio = 551991, Download = 4121993;
         public const uint Magic = 0x31414850;
-        public const int HeaderSize = 44, PacketMs = 300, StreamWindowMs = 30000;
+        public const int HeaderSize = 44, PacketMs = 300;
         private const int MaxDatagram = 16000, LeadMs = 1000;
 
         public ServerData Data { get; }
@@ -29,6 +29,8 @@ namespace RecordingServer
 
         private readonly Dictionary<string, UserData> tokens = new Dictionary<string, UserData>();
         private readonly Dictionary<IPEndPoint, StreamJob> streams = new Dictionary<IPEndPoint, StreamJob>();
+        /// <summary>Session and span of the last stream to each client, until it stops.</summary>
+        private readonly Dictionary<IPEndPoint, ulong[]> spansStreamed = new Dictionary<IPEndPoint, ulong[]>();
         private readonly List<Thread> downloads = new List<Thread>();
         private volatile bool stopped;
         private Socket udp;
@@ -345,8 +347,7 @@ namespace RecordingServer
         /// <summary>
         /// Packets of the session's burst audio from `from` to `to`: 300 ms each on a grid from the
         /// burst's start (the first one cut at from, the last of a burst shorter); a packet starting at
-        /// or before to is sent whole, so 30 s of unbroken audio is 101 packets and the next window
-        /// begins with the last one again. With spans, only packets starting inside one of them.
+        /// or before to is sent whole. With spans, only packets starting inside one of them.
         /// </summary>
         private List<byte[]> Packets(SessionData session, ulong from, ulong to, List<ulong[]> spans)
         {
@@ -388,14 +389,26 @@ namespace RecordingServer
             return packet;
         }
 
-        /// <summary>STREAM (106) / BURSTS_STREAM (110): at most 30 s from time_start, paced; 0,0 = stop.</summary>
+        /// <summary>
+        /// STREAM (106) / BURSTS_STREAM (110): the whole span, paced, after a success reply; 0,0 = stop.
+        /// A STREAM for the session streaming now that starts inside its span (the player's next batch)
+        /// is answered with success and leaves that stream as it is.
+        /// </summary>
         private void StreamAudio(JObject req, int command, int seq, IPEndPoint client, ulong from, ulong until)
         {
+            ulong sessionId = U(req, "session_id");
             StreamJob previous;
             lock (streams)
             {
+                if (command == 106 && spansStreamed.TryGetValue(client, out var last) && last[0] == sessionId
+                    && last[1] <= from && from <= last[2])
+                {
+                    Reply(client, command, seq, 1);
+                    return;
+                }
                 streams.TryGetValue(client, out previous);
                 streams.Remove(client);
+                spansStreamed.Remove(client);
             }
             previous?.Cancel();
             if (from == 0 && until == 0)
@@ -407,14 +420,14 @@ namespace RecordingServer
             if (command == 110)
                 spans = ((req["spans"] as JArray) ?? new JArray())
                     .Select(sp => new[] { (ulong)sp["time_start"], (ulong)sp["time_end"] }).ToList();
-            var session = Data.Session(U(req, "session_id"));
-            var packets = session == null ? new List<byte[]>()
-                : Packets(session, from, Math.Min(until, from + StreamWindowMs), spans);
+            var session = Data.Session(sessionId);
+            var packets = session == null ? new List<byte[]>() : Packets(session, from, until, spans);
             if (packets.Count == 0)
             {
                 Reply(client, command, seq, 0);
                 return;
             }
+            Reply(client, command, seq, 1);
             var job = new StreamJob();
             job.Thread = new Thread(() =>
             {
@@ -432,7 +445,11 @@ namespace RecordingServer
                 lock (streams)
                     if (streams.TryGetValue(client, out var current) && current == job) streams.Remove(client);
             }) { IsBackground = true, Name = "RecordingServer stream " + client };
-            lock (streams) streams[client] = job;
+            lock (streams)
+            {
+                streams[client] = job;
+                spansStreamed[client] = new[] { sessionId, from, until };
+            }
             job.Thread.Start();
         }
 

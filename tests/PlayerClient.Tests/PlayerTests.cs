@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Common;
 using Common.Interfaces;
 using Common.Models;
@@ -34,11 +36,30 @@ namespace PlayerClient.Tests
             Directory.Delete(folder, true);
         }
 
-        private Session Load(ulong sessionId)
+        private Session Load(ulong sessionId, ulong userId = 0)
         {
-            var session = fx.LoadSession(sessionId, Day, Day + 23 * Hour);
+            var session = fx.LoadSession(sessionId, Day, Day + 23 * Hour, userId);
             player.SetSession(session);
             return session;
+        }
+
+        /// <summary>Runs play and adds up the session's audio until the expected bytes came, or none for 10 s.</summary>
+        private int Receive(Session session, int expected, Action play)
+        {
+            var arrived = fx.Collect<AudioReceived, AudioPacket>(p => p.sessionID == session.session_id);
+            int received = 0;
+            play();
+            while (received < expected && arrived.TryTake(out AudioPacket p, 10000))
+                received += p.audio.Length;
+            return received;
+        }
+
+        /// <summary>The server's request log, a line at a time.</summary>
+        private class LineLog : TextWriter
+        {
+            public readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
+            public override Encoding Encoding => Encoding.UTF8;
+            public override void WriteLine(string value) => Lines.Add(value);
         }
 
         private static int Bytes(Burst burst) => (int)burst.duration * 16;
@@ -52,10 +73,13 @@ namespace PlayerClient.Tests
         [Fact]
         public void PlayingASessionStartsTheDevice()
         {
-            var session = Load(1001);
+            var session = Load(1006);
 
-            fx.Next<StartPlaying>(() => player.Play(session.bursts[0].time_start, session.bursts.Last().time_end));
+            // The stream request's success reply ends the player's loading state (9 s of audio: no next batch is asked).
+            var reply = fx.Next<ResponseReceived, ResponsePacket>(p => p.command == APICommands.STREAM,
+                () => fx.Next<StartPlaying>(() => player.Play(session.bursts[0].time_start, session.bursts.Last().time_end)));
 
+            Assert.Equal(status.success, reply.status);
             Assert.False(player.Failed());
         }
 
@@ -75,12 +99,32 @@ namespace PlayerClient.Tests
         {
             var session = Load(1007);
             ulong start = session.bursts[0].time_start;
+            var log = new LineLog();
+            fx.Server.Log = log;
+            try
+            {
+                player.Play(start, session.bursts.Last().time_end);
 
-            // The first request gets 30 s; audio past it only comes from the next batch's request.
-            var packet = fx.Next<AudioReceived, AudioPacket>(p => p.time > start + Server.StreamWindowMs,
-                () => player.Play(start, session.bursts.Last().time_end));
+                // The whole span streams from the first request; the player still asks for the next batch, from start + 30 s.
+                string line;
+                do Assert.True(log.Lines.TryTake(out line, 10000), "the next batch was not asked");
+                while (!line.Contains("\"command\":106") || !line.Contains("\"time_start\":" + (start + 30000)));
+            }
+            finally
+            {
+                fx.Server.Log = null;
+            }
+        }
 
-            Assert.Equal(start + Server.StreamWindowMs + Server.PacketMs, packet.time);
+        [Fact]
+        public void PlayingOneUsersBurstsGetsAllTheirAudio()
+        {
+            // User 4 speaks 40 s in session 1008, in two bursts.
+            var session = Load(1008, 4);
+            int expected = session.bursts.Sum(Bytes);
+
+            Assert.Equal(40000 * 16, expected);
+            Assert.Equal(expected, Receive(session, expected, () => player.PlayBursts(session.bursts[0].time_start, session.bursts.Last().time_end)));
         }
 
         [Fact]
@@ -91,7 +135,10 @@ namespace PlayerClient.Tests
             // PlayerViewModel.SetSession asks the archiver for the session's key.
             Assert.True(fx.Get<IArchiverService>().GetEncryptionKey(burst.time_start));
 
-            var packet = fx.Next<AudioReceived, AudioPacket>(p => p.sessionID == 1002, () => player.Play(burst.time_start, burst.time_end));
+            AudioPacket packet = null;
+            // ResponseService tells the player that audio came encrypted.
+            fx.Next<EncryptedAudio>(() =>
+                packet = fx.Next<AudioReceived, AudioPacket>(p => p.sessionID == 1002, () => player.Play(burst.time_start, burst.time_end)));
 
             Assert.True(packet.is_encrypted);
             Assert.Equal(AudioMaker.Tone(burst.sender_id, packet.time, packet.time + Server.PacketMs), packet.audio);
@@ -100,16 +147,13 @@ namespace PlayerClient.Tests
         [Fact]
         public void SavedChannelAudioBecomesAWavOfItsLength()
         {
-            var session = Load(1006);
+            // Its bursts and pauses span over 30 s: all the bursts' audio plays.
+            var session = Load(1001);
             int expected = session.bursts.Sum(Bytes);
-            int received = 0;
-            var arrived = fx.Collect<AudioReceived, AudioPacket>(p => p.sessionID == 1006);
             fx.Events.GetEvent<SaveAudio>().Publish(true);
             try
             {
-                player.Play(session.bursts[0].time_start, session.bursts.Last().time_end);
-                while (received < expected && arrived.TryTake(out AudioPacket p, 10000))
-                    received += p.audio.Length;
+                Receive(session, expected, () => player.Play(session.bursts[0].time_start, session.bursts.Last().time_end));
 
                 byte[] audio = player.GetChannelAudio();
                 string wav = Path.Combine(folder, "channel.wav");

@@ -161,13 +161,19 @@ namespace PlayerClient.Tests
             return seen;
         }
 
-        /// <summary>A session loaded as SessionsByDateViewModel loads it from a bursts reply.</summary>
-        public Session LoadSession(ulong sessionId, ulong from, ulong to)
+        /// <summary>A session loaded as SessionsByDateViewModel loads it from a bursts reply (of one user's bursts, but for 0).</summary>
+        public Session LoadSession(ulong sessionId, ulong from, ulong to, ulong userId = 0)
         {
             var info = ((AllSessionsResponsePacket)Next<ResponseReceived, ResponsePacket>(p => p.command == APICommands.GET_SESSIONS_BY_DATES,
                 () => Get<IRequestService>().GetSessionsByDates(Storage.GetToken(), from, to))).sessions.Single(s => s.session_id == sessionId);
-            var bursts = (BurstsResponsePacket)Next<ResponseReceived, ResponsePacket>(p => p.command == APICommands.GET_ALL_BURSTS_SESSION,
-                () => Get<IRequestService>().GetBurstsFromOneSessionRecord(Storage.GetToken(), sessionId, info.session_type, info.time_start, to, info.receiver_id));
+            var bursts = (BurstsResponsePacket)Next<ResponseReceived, ResponsePacket>(
+                p => p.command == (userId == 0 ? APICommands.GET_ALL_BURSTS_SESSION : APICommands.GET_BURSTS_BY_USER), () =>
+                {
+                    if (userId == 0)
+                        Get<IRequestService>().GetBurstsFromOneSessionRecord(Storage.GetToken(), sessionId, info.session_type, info.time_start, to, info.receiver_id);
+                    else
+                        Get<IRequestService>().GetBurstsByUser(Storage.GetToken(), sessionId, info.session_type, info.receiver_id, info.time_start, to, userId);
+                });
             var session = new Session();
             session.Initialize(info, bursts.next_start_time, bursts.time_end, bursts.AddData());
             session.SetBursts(bursts.bursts);

@@ -111,6 +111,8 @@ namespace Common.Services
                                 // Modify the encryption key time
                                 eventService.GetEvent<EncryptionKeyModification>().Publish(new EncryptionKeyOptions() { modify = true, start = packet.time });
                             }
+                            if (packet.is_encrypted)
+                                eventService.GetEvent<EncryptedAudio>().Publish();
                             logger.Debug(packet.sequenceID);
                             eventService.GetEvent<AudioReceived>().Publish(packet);
                         }

@@ -186,8 +186,7 @@ namespace Player.Services
         }
 
         /// <summary>
-        /// Same flow as Play, but asks only for the session's bursts and sets no follow-up batch
-        /// start.
+        /// Same flow as Play, but asks only for the session's bursts.
         /// </summary>
         public void PlayBursts(ulong time_start, ulong time_end)
         {
@@ -199,6 +198,7 @@ namespace Player.Services
                 first_audio = true;
                 isBufferReady = false;
                 ResetPlayerMembers();
+                last_request_time = time_start + 30000;
                 BurstAudioRequest(time_start, time_end);
 
                 if (!streamStarted)

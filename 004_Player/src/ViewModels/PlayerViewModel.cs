@@ -145,7 +145,7 @@ namespace Player.ViewModels
                     if (milliseconds_played >= meaning_start)
                     {
                         marked_times.Dequeue();
-                        if (BurstIndex == Bursts.Count())
+                        if (BurstIndex + 1 == Bursts.Count())
                         {
                             done_bursts = true;
                             Stop();
@@ -183,8 +183,8 @@ namespace Player.ViewModels
                             flagDonwloadLastBurst = currentBurst.index == bursts.Count;
                         }
 
-                        CurrentBurst = Bursts[BurstIndex];
                         BurstIndex++;
+                        CurrentBurst = Bursts[BurstIndex];
                         CurrentTime = CurrentBurst.time_start;
                         CreateBurstDrawing();
                     }
@@ -263,8 +263,8 @@ namespace Player.ViewModels
             StopCommand = new DelegateCommand(() =>
             {
                 logger.Info("Stop button clicked.");
-                ResetPlayer();
                 Stop();
+                ResetPlayer();
             }, CanStop);
             SkipToNextDayCommand = new DelegateCommand(() =>
             {
