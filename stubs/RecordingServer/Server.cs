@@ -28,9 +28,8 @@ namespace RecordingServer
         public TextWriter Log { get; set; }
 
         private readonly Dictionary<string, UserData> tokens = new Dictionary<string, UserData>();
+        /// <summary>The last stream to each client, kept when it has sent all until a stop or another stream.</summary>
         private readonly Dictionary<IPEndPoint, StreamJob> streams = new Dictionary<IPEndPoint, StreamJob>();
-        /// <summary>Session and span of the last stream to each client, until it stops.</summary>
-        private readonly Dictionary<IPEndPoint, ulong[]> spansStreamed = new Dictionary<IPEndPoint, ulong[]>();
         private readonly List<Thread> downloads = new List<Thread>();
         private volatile bool stopped;
         private Socket udp;
@@ -42,6 +41,7 @@ namespace RecordingServer
             public volatile bool Cancelled;
             public readonly ManualResetEvent Wake = new ManualResetEvent(false);
             public Thread Thread;
+            public ulong SessionId, From, Until;
             public void Cancel() { Cancelled = true; Wake.Set(); }
         }
 
@@ -400,15 +400,13 @@ namespace RecordingServer
             StreamJob previous;
             lock (streams)
             {
-                if (command == 106 && spansStreamed.TryGetValue(client, out var last) && last[0] == sessionId
-                    && last[1] <= from && from <= last[2])
+                streams.TryGetValue(client, out previous);
+                if (command == 106 && previous != null && previous.SessionId == sessionId && previous.From <= from && from <= previous.Until)
                 {
                     Reply(client, command, seq, 1);
                     return;
                 }
-                streams.TryGetValue(client, out previous);
                 streams.Remove(client);
-                spansStreamed.Remove(client);
             }
             previous?.Cancel();
             if (from == 0 && until == 0)
@@ -428,7 +426,7 @@ namespace RecordingServer
                 return;
             }
             Reply(client, command, seq, 1);
-            var job = new StreamJob();
+            var job = new StreamJob { SessionId = sessionId, From = from, Until = until };
             job.Thread = new Thread(() =>
             {
                 previous?.Thread.Join();
@@ -442,14 +440,8 @@ namespace RecordingServer
                     Send(client, Audio, packet);
                     sentMs += (packet.Length - HeaderSize) / (double)AudioMaker.BytesPerMs;
                 }
-                lock (streams)
-                    if (streams.TryGetValue(client, out var current) && current == job) streams.Remove(client);
             }) { IsBackground = true, Name = "RecordingServer stream " + client };
-            lock (streams)
-            {
-                streams[client] = job;
-                spansStreamed[client] = new[] { sessionId, from, until };
-            }
+            lock (streams) streams[client] = job;
             job.Thread.Start();
         }
 
