@@ -42,6 +42,7 @@ namespace Common
         public void ClearRequest()
         {
             request = new JObject();
+            fieldsCount = 0;
         }
 
         public string Print()

@@ -198,7 +198,11 @@ namespace PlayerClient
 
         private void LoginWindow_Closed(object sender, EventArgs e)
         {
+            // After a good login the main window is already shown; else closing the login ends the app.
+            if (Application.Current.MainWindow.IsVisible)
+                return;
             logger.Info("Exiting app...");
+            RestartHelper.Shutdown(ShutdownReason.WINDOW_CLOSED);
         }
 
         private void OnForceAppExit()

@@ -70,6 +70,7 @@ namespace PlayerClient.Tests
                 storage.SetIsSaveAudio(true);
                 storage.SetAudioPath(folder);
                 storage.SetServerTimeout(3);
+                storage.SetPassword("typed-pass");
 
                 var reread = new StorageService();
                 Assert.Equal("127.0.0.2", reread.GetServerIP());
@@ -79,11 +80,34 @@ namespace PlayerClient.Tests
                 Assert.Equal(fx.Server.Data.udp_port, reread.GetPort());
                 // The timeout is kept in memory only, in seconds.
                 Assert.Equal(180, storage.GetServerTimeout());
+                // The password is kept protected, not in plain text.
+                Assert.Equal("typed-pass", reread.GetPassword());
+                Assert.DoesNotContain("typed-pass", File.ReadAllText("PlayerClient.ini"));
+
+                // An unreadable value leaves the other settings in force.
+                string unreadable = File.ReadAllText("PlayerClient.ini").Replace("server_port = " + fx.Server.Data.udp_port, "server_port = x");
+                Assert.Contains("server_port = x", unreadable);
+                File.WriteAllText("PlayerClient.ini", unreadable);
+                Assert.Equal(folder, new StorageService().GetAudioPath());
             }
             finally
             {
                 File.WriteAllText("PlayerClient.ini", ini);
             }
+        }
+
+        [Fact]
+        public void StoppedServiceClosesItsSocket()
+        {
+            var udp = new UDPService();
+            Assert.True(udp.StartService());
+
+            // Closing the main window stops the service; its receive thread must not hold the process.
+            udp.StopService();
+
+            var packet = new SessionsRequestPacket();
+            packet.SetToken(fx.Storage.GetToken());
+            Assert.Throws<ObjectDisposedException>(() => udp.Send(packet));
         }
     }
 }

@@ -132,11 +132,14 @@ namespace PlayerClient.Tests
         {
             var reply = Reply<AllSessionsResponsePacket>(APICommands.GET_SESSIONS_BY_DATES,
                 () => requests.GetSessionsByDates(token, Day - 24 * Hour, Day - 23 * Hour));
-            bool shown = false;
+            bool shown = false, failed = false;
 
             Assert.Equal(status.failed, reply.status);
             Assert.True(new ResponsePacketHandler().HandleErrors(reply.status, () => shown = true));
             Assert.True(shown);
+            // A failed request takes its own callback when one is given, and completes the request.
+            fx.Next<CompletedRequest>(() => new ResponsePacketHandler().HandleErrors(reply.status, () => shown = false, () => failed = true));
+            Assert.True(shown && failed);
         }
     }
 }

@@ -70,7 +70,7 @@ namespace Authentication.Services {
             var encrypted = Convert.ToBase64String(EncryptionHandler.Encrypt(Encoding.UTF8.GetBytes(this.storage.GetPassword()), this.storage.GetServerNonce()));
             authenticationRequestPacket.SetPassword(encrypted);
             authenticationRequestPacket.SetUsername(this.storage.GetUsername());
-            authenticationRequestPacket.SetVersion(Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            authenticationRequestPacket.SetVersion(Assembly.GetEntryAssembly().GetName().Version.ToString());
             this._sender.Send(authenticationRequestPacket);
         }
 

@@ -273,6 +273,7 @@ namespace Authentication.ViewModels {
 		}
         private bool CanLogin(object psw) {
             if (username == null || username == "") {
+                this.CanLoginBool = false;
                 return false;
             } else {
                 this.CanLoginBool = true;

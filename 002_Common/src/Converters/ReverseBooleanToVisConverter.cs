@@ -14,7 +14,7 @@ namespace Common.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo language)
         {
-            return ((value is Visibility) && (((Visibility)value) == Visibility.Visible));
+            return !((value is Visibility) && (((Visibility)value) == Visibility.Visible));
         }
     }
 }

@@ -46,7 +46,14 @@ namespace Common.Helpers
 
             using (var client = new WebClient())
             {
-                client.DownloadFileCompleted += new AsyncCompletedEventHandler((s,e) => StartProcess(filename1));
+                client.DownloadFileCompleted += new AsyncCompletedEventHandler((s,e) =>
+                {
+                    // A failed or cancelled download leaves no new executable to start.
+                    if (e.Error != null || e.Cancelled)
+                        logger.Error("Upgrade download failed: " + e.Error);
+                    else
+                        StartProcess(filename1);
+                });
 
                 try
                 {

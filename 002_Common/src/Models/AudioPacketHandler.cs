@@ -25,7 +25,7 @@ namespace Common.Models
 
         public void UpdateEncryptionKey(byte[] key)
         {
-            DLLHelper.SetEncryptionKeyFromArchiver(key);
+            DLLHelper?.SetEncryptionKeyFromArchiver(key);
         }
 
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]

@@ -108,6 +108,7 @@ namespace Common.Models
                 PacketHandlerDLL.encrypt(passwordTemp, ptr);
                 var result = Encoding.Default.GetString(keyResult);
             }
+            Marshal.FreeHGlobal(passwordTemp);
         }
 
 

@@ -21,7 +21,7 @@ namespace Common.Models
 		{ 
 			get 
 			{
-				if (session_type != SESSION_TYPE.ONE_TO_ONE || session_name_private.Contains("<-->"))
+				if (session_type != SESSION_TYPE.ONE_TO_ONE || session_name_private?.Contains("<-->") == true)
 				{
 					return session_name_private;
 				}

@@ -92,6 +92,7 @@ namespace Common.Models
 			{
 				var current = (AllSessionsResponsePacket) current_packet;
 				current.talkers.AddRange(((AllSessionsResponsePacket) response).talkers);
+				current.sessions?.AddRange(((AllSessionsResponsePacket) response).sessions);
 			}
 			else if (current_packet.GetType() == typeof(UserSessionsResponsePacket))
 			{
@@ -115,8 +116,10 @@ namespace Common.Models
 			{
 				case status.error:
 				case status.failed:
-					EventService.GetEvent<CompletedRequest>();
-					if (server_error == null)
+					EventService.GetEvent<CompletedRequest>().Publish();
+					if (packet_status == status.failed && request_failed != null)
+						request_failed();
+					else if (server_error == null)
 						errorHandler.NoDataError();
 					else
 						server_error();

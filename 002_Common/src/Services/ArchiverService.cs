@@ -159,13 +159,14 @@ namespace Common.Services
                         }
                         string start_date_header = http_response.GetResponseHeader("start");
                         string end_date_header = http_response.GetResponseHeader("end");
-                        if (start_date_header == null || end_date_header == null)
+                        if (string.IsNullOrEmpty(start_date_header) || string.IsNullOrEmpty(end_date_header))
                         {
                             logger.Info("No date range for key provided.");
                         }
 
-                        start = ulong.Parse(start_date_header);
-                        end = ulong.Parse(end_date_header);
+                        // A missing bound leaves the key's range open on that side.
+                        start = string.IsNullOrEmpty(start_date_header) ? 0 : ulong.Parse(start_date_header);
+                        end = string.IsNullOrEmpty(end_date_header) ? ulong.MaxValue : ulong.Parse(end_date_header);
 
                         // Convert the response stream to a byte array
                         using (Stream stream = http_response.GetResponseStream())

@@ -15,7 +15,7 @@ namespace Common.Services
     {
         /// <summary>
         /// Downloads requested while one is running wait here and start one at a time, in arrival
-        /// order, from OnDownloadComplete.
+        /// order, from OnDownloadComplete or OnDownloadFailed.
         /// </summary>
         private Queue<(Session, Burst)> download_tasks;
         private IFileService file_service;
@@ -57,9 +57,6 @@ namespace Common.Services
         public void DownloadAudio(Session session, Burst burst)
         {
             toast_service.NotifyInfo(Properties.Resources.msg_downloading);
-            // Resetting here also affects a download already in progress if this call is only
-            // queued.
-            prev_sequence = 0;
 
             if (download_in_process)
                 download_tasks.Enqueue((session, burst));
@@ -129,6 +126,8 @@ namespace Common.Services
         {
             // Set before the request is sent so calls to DownloadAudio made meanwhile are queued.
             download_in_process = true;
+            // Reset when this download starts, not when it is queued, so a running one keeps its end check.
+            prev_sequence = 0;
             (Session session, Burst b) = download;
             current_burst = b;
             download_path = file_service.FormatBurstFilePath(current_burst.talker_name, session.session_name,
@@ -147,14 +146,15 @@ namespace Common.Services
         }
 
         /// <summary>
-        /// Clears the busy flag but does not start the next queued download; queued items wait for
-        /// a later completion.
+        /// Clears the busy flag and starts the next queued download, as a completion does.
         /// </summary>
         private void OnDownloadFailed()
         {
             logger.Error("Download failed.");
             toast_service.NotifyFail(Properties.Resources.msg_download_fail);
             download_in_process = false;
+            if (download_tasks.Count() > 0)
+                RequestDownload(download_tasks.Dequeue());
         }
 
         private void SubscribeToEvents()

@@ -37,21 +37,18 @@ namespace Common.Services
             // the binary file.
             try
             {
-                //Read the binary file
-                FileStream fs = new FileStream(bin_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                BinaryReader reader = new BinaryReader(fs);
+                //Read the binary file; the streams are disposed on failure too
+                using (FileStream fs = new FileStream(bin_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    BinaryReader reader = new BinaryReader(fs);
 
-                //Convert to PCM format
-                RawSourceWaveStream audioContent = new RawSourceWaveStream(new MemoryStream(reader.ReadBytes((int)fs.Length)), new WaveFormat(8000, 16, 1));
-
-                //Convert stream to WAV and save
-                WaveFileWriter.CreateWaveFile(wav_path, audioContent);
-
-                //Dispose of the streams
-                audioContent.Dispose();
-                // Disposing fs also releases the reader wrapping it; on exception neither stream
-                // is disposed.
-                fs.Dispose();
+                    //Convert to PCM format
+                    using (RawSourceWaveStream audioContent = new RawSourceWaveStream(new MemoryStream(reader.ReadBytes((int)fs.Length)), new WaveFormat(8000, 16, 1)))
+                    {
+                        //Convert stream to WAV and save
+                        WaveFileWriter.CreateWaveFile(wav_path, audioContent);
+                    }
+                }
                 logger.Error("Created wave file");
                 return true;
             }
@@ -168,9 +165,8 @@ namespace Common.Services
             {
                 // Append mode creates the file if it is missing and adds to the end otherwise.
                 // Failures are only logged, so a gap in the audio is not reported to the caller.
-                BinaryWriter writer = new BinaryWriter(File.Open(path, FileMode.Append));
-                writer.Write(binary);
-                writer.Close();
+                using (BinaryWriter writer = new BinaryWriter(File.Open(path, FileMode.Append)))
+                    writer.Write(binary);
             }
             catch (Exception e)
             {

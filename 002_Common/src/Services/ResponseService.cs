@@ -105,8 +105,8 @@ namespace Common.Services
                         if (AudioPacketHandler.TryConvert(task.GetData(), out AudioPacket packet))
                         {
                             // If the audio packet was encrypted and we have a key
-                            if ((packet.is_encrypted && storage.IsArchiveConnected() && packet.time > storage.GetEncryptionKeyEndTime())
-                                || packet.time < storage.GetEncryptionKeyStartTime())
+                            if (packet.is_encrypted && storage.IsArchiveConnected() && (packet.time > storage.GetEncryptionKeyEndTime()
+                                || packet.time < storage.GetEncryptionKeyStartTime()))
                             {
                                 // Modify the encryption key time
                                 eventService.GetEvent<EncryptionKeyModification>().Publish(new EncryptionKeyOptions() { modify = true, start = packet.time });
@@ -125,8 +125,8 @@ namespace Common.Services
                         if (AudioPacketHandler.TryConvert(task.GetData(), out AudioPacket packet))
                         {
                             // If the audio packet was encrypted and we have a key
-                            if ((packet.is_encrypted && storage.IsArchiveConnected() && packet.time > storage.GetEncryptionKeyEndTime())
-                                || packet.time < storage.GetEncryptionKeyStartTime())
+                            if (packet.is_encrypted && storage.IsArchiveConnected() && (packet.time > storage.GetEncryptionKeyEndTime()
+                                || packet.time < storage.GetEncryptionKeyStartTime()))
                             {
                                 // Modify the encryption key time
                                 eventService.GetEvent<EncryptionKeyModification>().Publish(new EncryptionKeyOptions() { modify = true, start = packet.time });

@@ -9,6 +9,8 @@ using System.Collections.Generic;
 using System.Composition;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows;
 
 namespace Common.Services
@@ -97,6 +99,7 @@ namespace Common.Services
 
         private void InitializeUserSettings()
         {
+            string default_folder = "C:\\Recordings-Player";
             try
             {
                 string proName = ((AssemblyProductAttribute)
@@ -111,7 +114,6 @@ namespace Common.Services
                 string save_audio = data["Settings"]["save_audio"];
                 string save_server_nonce = data["Settings"]["server_nonce"];
                 string save_archiver_nonce = data["Settings"]["archiver_nonce"];
-                string default_folder = "C:\\Recordings-Player";
                 Console.WriteLine(">> default folder from ini: " + data["Settings"]["audio_path"]);
                 string save_path = data["Settings"]["audio_path"];
                 if (save_ip != null)
@@ -119,13 +121,13 @@ namespace Common.Services
                     ip = save_ip;
                 }
                 if (save_username != null) { username = save_username; }
-                if (save_port != null) { port = int.Parse(save_port); }
-                if (save_password != null) { password = save_password; }
+                if (save_port != null) { int.TryParse(save_port, out port); }
+                if (save_password != null) { password = Unprotect(save_password); }
                 if (save_path != null) { audio_path = save_path; }
                 else { SetAudioPath(default_folder); }
-                if (save_multifile != null) { this.save_multifile = bool.Parse(save_multifile); }
+                if (save_multifile != null) { bool.TryParse(save_multifile, out this.save_multifile); }
                 else { SetIsSaveMultifile(true); }
-                if (save_audio != null) { this.save_audio = bool.Parse(save_audio); }
+                if (save_audio != null) { bool.TryParse(save_audio, out this.save_audio); }
                 else { SetIsSaveAudio(false); }
                 if (save_server_nonce != null) { server_encryption_key = save_server_nonce; }
                 if (save_archiver_nonce != null) { archiver_encryption_key = save_archiver_nonce; }
@@ -133,6 +135,8 @@ namespace Common.Services
             catch (Exception e)
             {
                 logger.Error(e);
+                // A missing or unreadable ini still leaves a folder for the audio.
+                if (audio_path == null) { audio_path = default_folder; }
             }
         }
 
@@ -326,8 +330,24 @@ namespace Common.Services
                     (object)Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
                     (typeof(AssemblyProductAttribute)), false)).Product;
             IniParser.Model.IniData data = parser.ReadFile(proName + ".ini");
-            data["Settings"]["password"] = p;
+            data["Settings"]["password"] = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(p), null, DataProtectionScope.CurrentUser));
             parser.WriteFile(proName + ".ini", data);
+        }
+
+        /// <summary>
+        /// The ini keeps the password protected for the current Windows user; a value that does not
+        /// unprotect, as one saved in plain text by an earlier version, is taken as it stands.
+        /// </summary>
+        private static string Unprotect(string saved)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(saved), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception)
+            {
+                return saved;
+            }
         }
 
 

@@ -35,6 +35,13 @@ namespace Common.Services
             storage = (IStorageService)service_locator.GetService<IStorageService>();
             taskService = (ITaskService)service_locator.GetService<ITaskService>();
             AppRunning = true;
+            // A request that gets no datagram back within the interval is sent once more.
+            timer.Interval = TimeSpan.FromSeconds(3);
+            timer.Tick += (s, e) =>
+            {
+                timer.Stop();
+                ResendPacket();
+            };
             eventService.GetEvent<WindowClosed>().Subscribe((Action)StopService);
             AppDomain currentDomain = AppDomain.CurrentDomain;
             currentDomain.UnhandledException += new UnhandledExceptionEventHandler(ExceptionHandler);
@@ -118,6 +125,7 @@ namespace Common.Services
                 {
                     logger.Error(e.ToString());
                     logger.Info("Trying to connect using FQDN...");
+                    socket?.Close();
                     socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                     socket.Connect(storage.GetServerIP(), storage.GetPort());
                     BeginReceiveThread();
@@ -138,6 +146,9 @@ namespace Common.Services
         public void StopService()
         {
             this.AppRunning = false;
+            // Closing the socket ends the receive thread's blocking Receive; nothing is resent after.
+            timer.Stop();
+            socket?.Close();
             logger.Info("Service Stopped");
         }
     }

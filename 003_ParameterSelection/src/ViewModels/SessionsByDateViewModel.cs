@@ -374,6 +374,9 @@ namespace ParameterSelection.ViewModels
         }else
         {
           DateTime endDate = GetEndDate();
+          // Sessions from an earlier request are dropped from storage and the list before the
+          // request goes out; the response handlers fill them again chunk by chunk.
+          ClearSessions();
 
           if(ByUser)
           {
@@ -384,9 +387,6 @@ namespace ParameterSelection.ViewModels
           {
             requestService.GetSessionsByDates(storage.GetToken(), GetMilliseconds(startDate), GetMilliseconds(endDate));
           }
-          // Sessions from an earlier request are dropped from storage and the list; the response
-          // handlers fill them again chunk by chunk.
-          ClearSessions();
         }
       });
       

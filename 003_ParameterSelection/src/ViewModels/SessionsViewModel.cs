@@ -64,9 +64,9 @@ namespace ParameterSelection.ViewModels
 
         private void AddViewModels()
         {
-            // ViewModel is assigned here but never added to SessionViewModelCollection, so the
-            // loop below numbers only what is already in the collection.
+            // The first tab is also added to the collection, so the loop below gives it code 0.
             this.ViewModel = new SessionsByDateViewModel(Resources.title_all_sessions_tab, new SessionsByDateView());
+            this.SessionViewModelCollection.Add(this.ViewModel);
 
             int i = 0;
             //set codes for all of the view models in the collection

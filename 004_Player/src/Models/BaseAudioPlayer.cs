@@ -166,7 +166,8 @@ namespace Player.Models
             string path = storage.GetAudioBinaryPath();
             try
             {
-                File.Delete(audioFilePath);
+                if (audioFilePath != null)
+                    File.Delete(audioFilePath);
                 File.Delete(path + "channel_audio.bin");
             }
             catch (Exception unused) { }
@@ -224,15 +225,17 @@ namespace Player.Models
         {
             try
             {
-                FileStream fs = new FileStream(audioFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                BinaryReader br = new BinaryReader(fs);
-                byte[] ret = br.ReadBytes((int)fs.Length);
-                // The file is emptied before the reader is closed; FileShare.ReadWrite lets this
-                // second open succeed.
-                File.WriteAllText(audioFilePath, string.Empty); // Make binary file empty
-                fs.Close();
+                using (FileStream fs = new FileStream(audioFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    BinaryReader br = new BinaryReader(fs);
+                    byte[] ret = br.ReadBytes((int)fs.Length);
+                    // The file is emptied before the reader is closed; FileShare.ReadWrite lets this
+                    // second open succeed.
+                    File.WriteAllText(audioFilePath, string.Empty); // Make binary file empty
+                    fs.Close();
 
-                return ret;
+                    return ret;
+                }
             }
             catch (Exception unused) { return null; }
         }

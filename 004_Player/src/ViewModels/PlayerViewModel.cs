@@ -183,7 +183,8 @@ namespace Player.ViewModels
                             flagDonwloadLastBurst = currentBurst.index == bursts.Count;
                         }
 
-                        BurstIndex++;
+                        // The next burst, or the first one after those the loop skipped.
+                        BurstIndex = Math.Max(BurstIndex + 1, i);
                         CurrentBurst = Bursts[BurstIndex];
                         CurrentTime = CurrentBurst.time_start;
                         CreateBurstDrawing();
@@ -433,7 +434,7 @@ namespace Player.ViewModels
                 // Indexing bursts[0] and the last burst assumes the session has at least one
                 // burst; an empty list throws, and the catch leaves the previous session shown.
                 ArchiverConnected = archiver_service.GetEncryptionKey(s.bursts[0].time_start);
-                AudioEnd = s.bursts[s.bursts.Count() - 1].time_end;
+                AudioEnd = s.bursts.Max(b => b.time_end);
                 // A zero end time means the session has no recorded end, so the end of the last
                 // burst is used instead; Increment compares against it.
                 if (s.time_end == 0)
@@ -557,9 +558,9 @@ namespace Player.ViewModels
                 IsPaused = true;
                 IsPlaying = false;
                 audio_player.Stop();
-                // After every stop the position goes back to the session's first burst; callers
-                // that want a different burst have to set it again afterwards.
-                CurrentBurst = Session.bursts[0];
+                // After every stop the position goes back to the session's first burst in time;
+                // callers that want a different burst have to set it again afterwards.
+                CurrentBurst = Bursts[0];
                 BurstIndex = 0;
                 CurrentTime = CurrentBurst.time_start;
                 logger.Info("Successfully stopped player.");
@@ -594,14 +595,14 @@ namespace Player.ViewModels
                 if (currentBurst.index < bursts.Count)
                 {
                     BurstIndex = currentBurst.index;
-                    currentBurst = bursts[BurstIndex];
-                    currentTime = currentBurst.time_start;
+                    CurrentBurst = bursts[BurstIndex];
+                    CurrentTime = currentBurst.time_start;
                 }
                 else
                 {
-                    currentBurst = Session.bursts[0];
+                    CurrentBurst = Bursts[0];
                     BurstIndex = 0;
-                    currentTime = CurrentBurst.time_start;
+                    CurrentTime = CurrentBurst.time_start;
                 }
                 if (isPlaying)
                 {
@@ -625,14 +626,14 @@ namespace Player.ViewModels
                 if (currentBurst.index > 1)
                 {
                     BurstIndex = currentBurst.index - 2;
-                    currentBurst = bursts[BurstIndex];
-                    currentTime = currentBurst.time_start;
+                    CurrentBurst = bursts[BurstIndex];
+                    CurrentTime = currentBurst.time_start;
                 }
                 else
                 {
-                    currentBurst = Session.bursts[0];
+                    CurrentBurst = Bursts[0];
                     BurstIndex = 0;
-                    currentTime = CurrentBurst.time_start;
+                    CurrentTime = CurrentBurst.time_start;
                 }
                 if (isPlaying)
                 {
@@ -769,8 +770,9 @@ namespace Player.ViewModels
                         var x = last_end;
                         // The transparent gap runs from the end of the previous burst to the start
                         // of this one, which keeps bursts in their place along the time axis; 1 ms
-                        // equals one drawing unit before the brush scales it.
-                        var w = b.time_start - AudioStart - x;
+                        // equals one drawing unit before the brush scales it. A burst that starts
+                        // before the previous one ends gets no gap.
+                        var w = b.time_start - AudioStart > x ? b.time_start - AudioStart - x : 0;
                         var rect = new Rect(x, 0.0, w, 20.0);
                         drawing.Geometry = new RectangleGeometry(rect);
                         burst_drawings.Children.Add(drawing);

@@ -68,9 +68,13 @@ namespace PlayerClient.Views
         {
 
             // DragMove throws unless the left button is down, hence the check. This handler is
-            // wired to both the window and its grid.
+            // wired to both the window and its grid, so the press is marked handled and does not
+            // reach the window's handler after the drag ended.
             if (e.ChangedButton == MouseButton.Left)
+            {
                 this.DragMove();
+                e.Handled = true;
+            }
         }
 
         private void Close_Click(object sender, RoutedEventArgs e)
@@ -128,6 +132,8 @@ namespace PlayerClient.Views
 
                 this.Top = wa2.Top;
                 this.Left = wa2.Left;
+                this.MaxHeight = double.PositiveInfinity;
+                this.MaxWidth = double.PositiveInfinity;
                 this.Height = wa2.Height;
                 this.Width = wa2.Width;
             }
