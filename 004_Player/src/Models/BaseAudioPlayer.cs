@@ -232,7 +232,6 @@ namespace Player.Models
                     // The file is emptied before the reader is closed; FileShare.ReadWrite lets this
                     // second open succeed.
                     File.WriteAllText(audioFilePath, string.Empty); // Make binary file empty
-                    fs.Close();
 
                     return ret;
                 }
