@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native PacketHandler.dll (built as libPacketHandler.so for Mono on Linux).
- * Only what the client imports (002_Common/src/Models/PacketHandlerDLL.cs): DecompressAudio and
+ * Only what the client imports (Common/src/Models/PacketHandlerDLL.cs): DecompressAudio and
  * SetEncryptionKey, for the agreed audio packet layout, all little-endian:
  *   off 0 uint32 magic 'P','H','A','1' | off 4 uint64 session_id | off 12 uint64 sender_id
  *   off 20 uint64 sequence_id | off 28 uint64 time | off 36 int32 is_encrypted
