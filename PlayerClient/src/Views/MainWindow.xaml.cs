@@ -45,12 +45,12 @@ namespace PlayerClient.Views
             }
             else
             {
-                Rectangle wa2 = cursorScreen.WorkingArea;
+                Rectangle workingArea = cursorScreen.WorkingArea;
 
-                this.Top = wa2.Top;
-                this.Left = wa2.Left;
-                this.Height = wa2.Height;
-                this.Width = wa2.Width;
+                this.Top = workingArea.Top;
+                this.Left = workingArea.Left;
+                this.Height = workingArea.Height;
+                this.Width = workingArea.Width;
             }
 
             InitializeComponent();
@@ -128,14 +128,14 @@ namespace PlayerClient.Views
             }
             else
             {
-                Rectangle wa2 = cursorScreen.WorkingArea;
+                Rectangle workingArea = cursorScreen.WorkingArea;
 
-                this.Top = wa2.Top;
-                this.Left = wa2.Left;
+                this.Top = workingArea.Top;
+                this.Left = workingArea.Left;
                 this.MaxHeight = double.PositiveInfinity;
                 this.MaxWidth = double.PositiveInfinity;
-                this.Height = wa2.Height;
-                this.Width = wa2.Width;
+                this.Height = workingArea.Height;
+                this.Width = workingArea.Width;
             }
         }
 
