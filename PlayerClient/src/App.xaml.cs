@@ -228,9 +228,9 @@ namespace PlayerClient
         {
             // The count includes this process, so more than one match means another copy with the
             // same process name is running. This branch subscribes to nothing and opens no window.
-            Process[] process = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
+            Process[] processes = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
 
-            if (process.Length > 1)
+            if (processes.Length > 1)
             {
                 logger.Info("Process already running. Shutting down...");
 
