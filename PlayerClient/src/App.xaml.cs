@@ -334,7 +334,7 @@ namespace PlayerClient
             
         }
 
-        private void CloseLoginWindow(FailReason r)
+        private void CloseLoginWindow(FailReason reason)
         {
 
             logger.Info("Exiting app...");
