@@ -133,7 +133,7 @@ namespace PlayerClient
             {
                 // Invoke marshals onto the UI thread, so the windows can be shown and closed
                 // whichever thread published the event. Failures go only to the console.
-                Application.Current.Dispatcher.Invoke((Action)delegate
+                Application.Current.Dispatcher.Invoke(delegate
                 {
                     Application.Current.MainWindow.Show();
                     this.loginWindow.Close();
@@ -339,7 +339,7 @@ namespace PlayerClient
 
             logger.Info("Exiting app...");
 
-            Application.Current.Dispatcher.Invoke((Action)delegate {
+            Application.Current.Dispatcher.Invoke(delegate {
                 this.loginWindow.Close();
           
   
