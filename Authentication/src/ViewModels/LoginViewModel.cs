@@ -26,7 +26,7 @@ namespace Authentication.ViewModels {
         protected static readonly ILog logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
 		private IAuthenticationService aService;
-		private bool log;
+		private bool canLogin;
 		private bool denied;
 		private bool serverDown;
         private bool invalidIP;
@@ -61,8 +61,8 @@ namespace Authentication.ViewModels {
             set { SetProperty(ref unknownReason, value); }
         }
         public bool CanLoginBool {
-            get { return log; }
-            set { SetProperty(ref log, value); }
+            get { return canLogin; }
+            set { SetProperty(ref canLogin, value); }
         }
 		public string Username {
             get { return username; }
