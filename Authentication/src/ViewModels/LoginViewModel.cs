@@ -29,7 +29,7 @@ namespace Authentication.ViewModels {
 		private bool canLogin;
 		private bool denied;
 		private bool serverDown;
-        private bool invalidIP;
+        private bool connectionError;
         private bool serverError;
 		private bool unknownReason;
 		private string username;
@@ -48,8 +48,8 @@ namespace Authentication.ViewModels {
         }
         public bool ConnectionError
         {
-            get { return invalidIP; }
-            set { SetProperty(ref invalidIP, value); }
+            get { return connectionError; }
+            set { SetProperty(ref connectionError, value); }
         }
         public bool ServerError
         {
