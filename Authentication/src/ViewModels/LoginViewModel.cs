@@ -235,14 +235,14 @@ namespace Authentication.ViewModels {
         /// This method initialized all the command members and their actions.
         /// </summary>
         protected override void InitializeCommands() {
-			this.LoginCommand = new DelegateCommand<object>((pswd) => {
+			this.LoginCommand = new DelegateCommand<object>((passwordBox) => {
 				logger.Info("Login button clicked.");
-				this.Password = ((PasswordBox)pswd).Password;
+				this.Password = ((PasswordBox)passwordBox).Password;
 				Login();
 			}, CanLogin);
 
-            PasswordChangedCommand = new DelegateCommand<object>((s) => {
-                this.Password = ((PasswordBox)s).Password;
+            PasswordChangedCommand = new DelegateCommand<object>((passwordBox) => {
+                this.Password = ((PasswordBox)passwordBox).Password;
             });
 
             SettingsCommand = new DelegateCommand(() => {
