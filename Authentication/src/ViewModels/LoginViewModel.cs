@@ -25,7 +25,7 @@ namespace Authentication.ViewModels {
 
         protected static readonly ILog logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
-		private IAuthenticationService aService;
+		private IAuthenticationService authenticationService;
 		private bool canLogin;
 		private bool denied;
 		private bool serverDown;
@@ -128,8 +128,8 @@ namespace Authentication.ViewModels {
 				this.ConnectionError = true;
 			} else {
 				ResetErrors();
-				this.aService = service_locator.GetService<IAuthenticationService>();
-				aService.Login(username, password);
+				this.authenticationService = service_locator.GetService<IAuthenticationService>();
+				authenticationService.Login(username, password);
 				storage.SetUsername(username);
 				storage.SetPassword(password);
 			}
