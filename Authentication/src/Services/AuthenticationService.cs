@@ -88,8 +88,7 @@ namespace Authentication.Services {
                 this.storage.SetUsername(username);
                 this.storage.SetPassword(password);
 
-                var encrypted = password;
-                encrypted = Convert.ToBase64String(EncryptionHandler.Encrypt(Encoding.UTF8.GetBytes(password), this.storage.GetServerNonce()));
+                var encrypted = Convert.ToBase64String(EncryptionHandler.Encrypt(Encoding.UTF8.GetBytes(password), this.storage.GetServerNonce()));
                 // dispatch a login request
                 authenticationRequestPacket.SetPassword(encrypted);
 				authenticationRequestPacket.SetUsername(username);
