@@ -75,8 +75,8 @@ namespace ParameterSelection.ViewModels
       Priorities = new ObservableCollection<SESSION_PRIORITY>(new List<SESSION_PRIORITY>{ SESSION_PRIORITY.ANY, SESSION_PRIORITY.NONE, SESSION_PRIORITY.LOW,
         SESSION_PRIORITY.NORMAL, SESSION_PRIORITY.HIGH, SESSION_PRIORITY.URGENT, SESSION_PRIORITY.EMERGENCY});
       
-      storage = (IStorageService)service_locator.GetService<IStorageService>();
-      EventService = (IEventAggregator)service_locator.GetService<IEventAggregator>();
+      storage = service_locator.GetService<IStorageService>();
+      EventService = service_locator.GetService<IEventAggregator>();
       
 
       logger.Info("Successfully loaded");
