@@ -528,10 +528,8 @@ namespace ParameterSelection.ViewModels
       {
         DateTime startDate = GetStartDate();
         DateTime endDate = GetEndDate();
-        ulong start = GetMilliseconds(startDate);
-        ulong end = GetMilliseconds(endDate);
 
-        requestService.GetSessionsByUser(storage.GetToken(), Users[SelectedUserIndex].user_id, start, end);
+        requestService.GetSessionsByUser(storage.GetToken(), Users[SelectedUserIndex].user_id, GetMilliseconds(startDate), GetMilliseconds(endDate));
 
         logger.Info("Requested user's sessions by dates");
       }
@@ -818,7 +816,6 @@ namespace ParameterSelection.ViewModels
     private ObservableCollection<BasicSessionInfo> FilterSessions()
     {
       ObservableCollection<BasicSessionInfo> filter_sessions = new ObservableCollection<BasicSessionInfo>();
-      ObservableCollection<BasicSessionInfo> temp_cache;
 
       if (SelectedTypeIndex == 0)
       {
@@ -831,9 +828,7 @@ namespace ParameterSelection.ViewModels
         if (SelectedPriorityIndex != 0)
         {
           SESSION_PRIORITY priority = Priorities[SelectedPriorityIndex];
-          temp_cache = new ObservableCollection<BasicSessionInfo>(filter_sessions.Where((sess) => sess.session_priority == priority));
-
-          return temp_cache;
+          return new ObservableCollection<BasicSessionInfo>(filter_sessions.Where((sess) => sess.session_priority == priority));
         }
         else
         {
