@@ -38,7 +38,7 @@ namespace ParameterSelection.ViewModels
         protected int selectedView;
         protected int hour_S; //These are hours derived from an item selected by the user.
         protected int hour_E;
-        protected int ind;
+        protected int index;
         private bool isActive;
         private Style loader_style;
         public bool is_loading;
@@ -119,11 +119,11 @@ namespace ParameterSelection.ViewModels
         {
             get
             {
-                return ind;
+                return index;
             }
             set
             {
-                SetProperty(ref ind, value);
+                SetProperty(ref index, value);
             }
         }
         public bool IsActive
