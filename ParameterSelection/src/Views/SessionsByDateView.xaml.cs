@@ -26,19 +26,19 @@ namespace ParameterSelection.Views
 
             // Builds 24 zero-padded entries, "00:00" to "23:00", so the list index equals the hour
             // (index 7 is "07:00").
-            List<string> ls = new List<string>();
+            List<string> hours = new List<string>();
             for (int i = 0; i < 10; i++)
             {
-                ls.Add("0" + i.ToString() + ":00");
+                hours.Add("0" + i.ToString() + ":00");
             }
             for (int i = 10; i < 24; i++)
             {
-                ls.Add(i.ToString() + ":00");
+                hours.Add(i.ToString() + ":00");
             }
 
             // Both combo boxes share one list instance; it is never changed after this point.
-            start_hours.ItemsSource = ls;
-            end_hours.ItemsSource = ls;
+            start_hours.ItemsSource = hours;
+            end_hours.ItemsSource = hours;
         }
 
         private void End_calendar_SelectedDatesChanged(object sender, SelectionChangedEventArgs e)
