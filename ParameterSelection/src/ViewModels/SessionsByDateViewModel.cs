@@ -276,8 +276,8 @@ namespace ParameterSelection.ViewModels
 
     #region Radio Buttons
 
-    private bool range;
-    public bool ByRange { get => range; set => SetProperty(ref range, value); }
+    private bool by_range;
+    public bool ByRange { get => by_range; set => SetProperty(ref by_range, value); }
 
     private bool by_user;
     public bool ByUser
