@@ -101,15 +101,15 @@ namespace ParameterSelection.Views
             {
                 // Once search text is present, any item that is not a BasicSessionInfo is
                 // rejected.
-                var s = item as BasicSessionInfo;
-                if (s != null)
+                var session = item as BasicSessionInfo;
+                if (session != null)
                 {
                     // The name match ignores case. The ID match is a plain substring test, so "12"
                     // matches session 3120. A null name falls through to the ID test.
-                    var name = s.session_name;
+                    var name = session.session_name;
                     //This basically means that if a name CONTAINS it, it's fine. We don't care about starting with.
-                    bool result = (((name != null) && (name.ToLower().Contains(SearchNameText.Text.ToLower()))) || s.session_id.ToString().Contains(SearchNameText.Text));
-                    return result && _typeFilter(s);
+                    bool result = (((name != null) && (name.ToLower().Contains(SearchNameText.Text.ToLower()))) || session.session_id.ToString().Contains(SearchNameText.Text));
+                    return result && _typeFilter(session);
                 }
                 else
                     return false;
