@@ -70,11 +70,11 @@ namespace ParameterSelection.ViewModels
 
             int i = 0;
             //set codes for all of the view models in the collection
-            foreach(BaseSessionsViewModel bvm in this.SessionViewModelCollection)
+            foreach(BaseSessionsViewModel tabViewModel in this.SessionViewModelCollection)
             {
                 // Codes follow collection order starting at 0, the same index SelectedView
                 // publishes.
-                bvm.SetViewCode(i++);
+                tabViewModel.SetViewCode(i++);
             }
         }
 
