@@ -919,7 +919,7 @@ namespace ParameterSelection.ViewModels
 
       // Rebuilding Users resets the bound selection, so the old index is saved and restored under
       // ProgramSet, which avoids sending a new request.
-      int current_ind = SelectedUserIndex;
+      int current_index = SelectedUserIndex;
 
       Users.Clear();
       // Index 0 is always the "all users" entry with user_id 0; the rest of the screen reads index
@@ -936,8 +936,8 @@ namespace ParameterSelection.ViewModels
       }
 
       ProgramSet = true;
-      SelectedUserIndex = current_ind; // restore selected user
-      if (current_ind == 0) { ByRange = true; } // all users
+      SelectedUserIndex = current_index; // restore selected user
+      if (current_index == 0) { ByRange = true; } // all users
 
       ProgramSet = false;
 
@@ -952,7 +952,7 @@ namespace ParameterSelection.ViewModels
       if (Users == null)
         Users = new ObservableCollection<User>();
 
-      int current_ind = SelectedUserIndex;
+      int current_index = SelectedUserIndex;
 
       Users.Clear();
 
