@@ -36,8 +36,8 @@ namespace ParameterSelection.ViewModels
         protected bool noData; //This indicates that there are sessions available, but no data was recorded on the showed range.
         private ObservableCollection<Burst> bursts;
         protected int selectedView;
-        protected int hour_S; //These are hours derived from an item selected by the user.
-        protected int hour_E;
+        protected int start_hour; //These are hours derived from an item selected by the user.
+        protected int end_hour;
         protected int index;
         private bool isActive;
         private Style loader_style;
@@ -97,22 +97,22 @@ namespace ParameterSelection.ViewModels
         {
             get
             {
-                return hour_S;
+                return start_hour;
             }
             set
             {
-                hour_S = value;
+                start_hour = value;
             }
         }
         public int EndHour
         {
             get
             {
-                return hour_E;
+                return end_hour;
             }
             set
             {
-                hour_E = value;
+                end_hour = value;
             }
         }
         public int Index
