@@ -295,11 +295,11 @@ namespace ParameterSelection.ViewModels
     private bool user_Selected_dates;
     public bool DatesSelected { get => user_Selected_dates; set => SetProperty(ref user_Selected_dates, value); }
    
-    private bool s_selected;
-    public bool StartDateSelected { get => s_selected; set => SetProperty(ref s_selected, value); }
+    private bool start_selected;
+    public bool StartDateSelected { get => start_selected; set => SetProperty(ref start_selected, value); }
 
-    private bool e_selected;
-    public bool EndDateSelected { get => e_selected; set => SetProperty(ref e_selected, value); }
+    private bool end_selected;
+    public bool EndDateSelected { get => end_selected; set => SetProperty(ref end_selected, value); }
 
     private bool user_selected;
     public bool UserSelected { get => user_selected; set => SetProperty(ref user_selected, value); }
