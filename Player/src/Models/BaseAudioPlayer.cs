@@ -54,10 +54,10 @@ namespace Player.Models
         {
             log4net.Config.XmlConfigurator.Configure();
             service_locator = new BasicServiceLocator();
-            eventService = (IEventAggregator)service_locator.GetService<IEventAggregator>();
-            storage = (IStorageService)service_locator.GetService<IStorageService>();
-            errorHandler = (IErrorHandlerService)service_locator.GetService<IErrorHandlerService>();
-            streamer = (IStreamerService)service_locator.GetService<IStreamerService>();
+            eventService = service_locator.GetService<IEventAggregator>();
+            storage = service_locator.GetService<IStorageService>();
+            errorHandler = service_locator.GetService<IErrorHandlerService>();
+            streamer = service_locator.GetService<IStreamerService>();
         }
 
         /// <summary>

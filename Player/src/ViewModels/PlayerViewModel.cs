@@ -371,12 +371,12 @@ namespace Player.ViewModels
         }
         private void InitializeMembers()
         {
-            storage = (IStorageService)service_locator.GetService<IStorageService>();
-            error_handler = (IErrorHandlerService)service_locator.GetService<IErrorHandlerService>();
-            audio_player = (IPlayerService)service_locator.GetService<IPlayerService>();
-            archiver_service = (IArchiverService)service_locator.GetService<IArchiverService>();
-            file_service = (IFileService)service_locator.GetService<IFileService>();
-            download_service = (IDownloadService)service_locator.GetService<IDownloadService>();
+            storage = service_locator.GetService<IStorageService>();
+            error_handler = service_locator.GetService<IErrorHandlerService>();
+            audio_player = service_locator.GetService<IPlayerService>();
+            archiver_service = service_locator.GetService<IArchiverService>();
+            file_service = service_locator.GetService<IFileService>();
+            download_service = service_locator.GetService<IDownloadService>();
             NoSessionSelected = true;
             NoBursts = true;
             IsPaused = true;
