@@ -180,7 +180,7 @@ namespace Player.ViewModels
                             CreateBurstAudioFile(encrypted_audio);
                             // Remembers that the last burst was already saved, so Stop does not
                             // save it a second time.
-                            flagDonwloadLastBurst = currentBurst.index == bursts.Count;
+                            flagDownloadLastBurst = currentBurst.index == bursts.Count;
                         }
 
                         // The next burst, or the first one after those the loop skipped.
@@ -389,7 +389,7 @@ namespace Player.ViewModels
         {
             try
             {
-                flagDonwloadLastBurst = false;
+                flagDownloadLastBurst = false;
                 // Each start clears the pending markers and the done flag, so markers left from an
                 // earlier run are not applied.
                 marked_times = new Queue<(ulong, byte[])>();
@@ -543,7 +543,7 @@ namespace Player.ViewModels
                 {
                     // The audio is saved only when playback was actually running and the final
                     // burst was not already saved by UpdateAudio.
-                    if (IsSaveRecordings && isPlaying && !flagDonwloadLastBurst)
+                    if (IsSaveRecordings && isPlaying && !flagDownloadLastBurst)
                     {
                         if (storage.GetIsSaveMultifile())
                         {
@@ -1206,6 +1206,6 @@ namespace Player.ViewModels
 
         bool WaitingForKey;
         bool isSaveAudio;
-        bool flagDonwloadLastBurst = false;
+        bool flagDownloadLastBurst = false;
     }
 }
