@@ -139,10 +139,10 @@ namespace Player.ViewModels
                 }
                 if (!done_bursts && marked_times.Count() > 0)
                 {
-                    var meaning_start = marked_times.Peek().Item1;
+                    var marked_time = marked_times.Peek().Item1;
                     var encrypted_audio = marked_times.Peek().Item2;
 
-                    if (milliseconds_played >= meaning_start)
+                    if (milliseconds_played >= marked_time)
                     {
                         marked_times.Dequeue();
                         if (BurstIndex + 1 == Bursts.Count())
@@ -198,7 +198,7 @@ namespace Player.ViewModels
             }
         }
 
-        private void NewBurstMarker((ulong meaning_start, byte[] encrypted_audio) marked_burst)
+        private void NewBurstMarker((ulong marked_time, byte[] encrypted_audio) marked_burst)
         {
             marked_times.Enqueue(marked_burst);
         }
