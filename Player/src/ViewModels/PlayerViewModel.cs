@@ -694,14 +694,14 @@ namespace Player.ViewModels
                 Bursts.Clear();
                 // Bursts are sorted by start time and numbered from 1, so index always follows
                 // playback order and not the order the server sent them in.
-                var x = Session.bursts.OrderBy(b => b.time_start).ToList();
+                var sorted_bursts = Session.bursts.OrderBy(b => b.time_start).ToList();
 
-                for (int i = 0; i < x.Count; i++)
+                for (int i = 0; i < sorted_bursts.Count; i++)
                 {
-                    x[i].index = i + 1;
+                    sorted_bursts[i].index = i + 1;
                 }
 
-                Bursts = new System.Collections.ObjectModel.ObservableCollection<Burst>(x);
+                Bursts = new System.Collections.ObjectModel.ObservableCollection<Burst>(sorted_bursts);
                 
             });
             burst_count = 0;
