@@ -116,7 +116,7 @@ namespace Player.Models
                     {
                         this.Stop();
                         eventService.GetEvent<EncryptionKeyModification>().Publish(
-                        new EncryptionKeyOptions { modify = true, start = packet.time }); ;
+                        new EncryptionKeyOptions { modify = true, start = packet.time });
                     }
                     else
                     {
