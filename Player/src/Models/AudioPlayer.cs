@@ -96,7 +96,7 @@ namespace Player.Models
                     timer.Start();
                 }
 
-                // A sequence jump of more than 10 marks a new burst; prevSeqID 0 means nothing
+                // A sequence jump of more than 1000 marks a new burst; prevSeqID 0 means nothing
                 // received yet.
                 if (prevSeqID != 0 && IsNewBurst(packet.sequenceID))
                 {
