@@ -117,10 +117,9 @@ namespace Player.ViewModels
                     IsEncrypted = true;
             });
 
-            AppDomain appDomain = System.AppDomain.CurrentDomain;
             // An unhandled exception anywhere in the app domain ends the session, so playback is
             // stopped and the audio saved before the process goes down.
-            appDomain.UnhandledException += new UnhandledExceptionEventHandler(ExceptionHandler);
+            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(ExceptionHandler);
         }
         void ExceptionHandler(object sender, UnhandledExceptionEventArgs e)
         {
