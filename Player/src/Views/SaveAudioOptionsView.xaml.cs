@@ -45,9 +45,8 @@ namespace Player.Views
         }
         private void Button_Click_3(object sender, RoutedEventArgs e)
         {
-            string filePath = this.storage.GetAudioPath();
             // Hands the stored folder path to the shell, so it opens with the default handler.
-            System.Diagnostics.Process.Start(filePath);
+            System.Diagnostics.Process.Start(this.storage.GetAudioPath());
         }
         private void SetTextBox()
         {
@@ -74,7 +73,7 @@ namespace Player.Views
                 // The dialog starts at the current path. A cancelled dialog leaves SelectedPath at
                 // that value, so the same path is written back.
                 openFolder.SelectedPath = this.storage.GetAudioPath();
-                var result = openFolder.ShowDialog();
+                openFolder.ShowDialog();
 
                 if (!string.IsNullOrWhiteSpace(openFolder.SelectedPath)) {
                     this.storage.SetAudioPath(openFolder.SelectedPath);
