@@ -148,8 +148,8 @@ namespace Player.Models
                 // 960000 bytes.
                 RawSourceWaveStream wave = new RawSourceWaveStream(new MemoryStream(br.ReadBytes((int)fs.Length)), new WaveFormat(8000, 16, 1));
                 fs.Close();
-                string filename = storage.GetAudioPath() + fileName + ".wav";
-                WaveFileWriter.CreateWaveFile(filename, wave);
+                string waveFilePath = storage.GetAudioPath() + fileName + ".wav";
+                WaveFileWriter.CreateWaveFile(waveFilePath, wave);
                 File.Delete(audioFilePath);
             }
             catch (Exception e)
