@@ -441,10 +441,10 @@ namespace Player.Services
         {
             try
             {
-                byte[] b = fileService.GetBinary(audioFilePath);
+                byte[] audio = fileService.GetBinary(audioFilePath);
                 fileService.ClearFile(audioFilePath);
 
-                return b;
+                return audio;
             }
             catch (Exception)
             {
