@@ -532,13 +532,13 @@ namespace Player.Services
                 
                 // Raw bytes are read as 8 kHz, 16-bit mono PCM, the same format the player
                 // buffers.
-                RawSourceWaveStream rf = new RawSourceWaveStream(new MemoryStream(br.ReadBytes((int)fs.Length)), new WaveFormat(8000, 16, 1));   //convert data to wave format
+                RawSourceWaveStream wave = new RawSourceWaveStream(new MemoryStream(br.ReadBytes((int)fs.Length)), new WaveFormat(8000, 16, 1));   //convert data to wave format
                 br.Dispose();
 
                 Console.WriteLine(">> CreateWaveFile fileName: " + fileName);
                 // Uses whichever base name was last set on fileName by the other methods.
                 string wave_file_path = storage.GetAudioPath() + fileName + ".wav";
-                WaveFileWriter.CreateWaveFile(wave_file_path, rf);  //create wave file
+                WaveFileWriter.CreateWaveFile(wave_file_path, wave);  //create wave file
 
                 File.Delete(audioFilePath);
             }
