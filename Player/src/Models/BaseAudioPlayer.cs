@@ -183,9 +183,9 @@ namespace Player.Models
             {
                 if (shouldSaveAudio)
                 {
-                    BinaryWriter br = new BinaryWriter(File.Open(audioFilePath, FileMode.Append));
-                    br.Write(audio);
-                    br.Close();
+                    BinaryWriter bw = new BinaryWriter(File.Open(audioFilePath, FileMode.Append));
+                    bw.Write(audio);
+                    bw.Close();
                 }
             }
             catch (Exception e)
@@ -206,9 +206,9 @@ namespace Player.Models
                 {
                     string path = storage.GetAudioBinaryPath();
                     fileName = "channel_audio";
-                    BinaryWriter br = new BinaryWriter(File.Open(path + fileName + ".bin", FileMode.Append));
-                    br.Write(audio);
-                    br.Close();
+                    BinaryWriter bw = new BinaryWriter(File.Open(path + fileName + ".bin", FileMode.Append));
+                    bw.Write(audio);
+                    bw.Close();
                 }
                 catch (Exception e)
                 {
