@@ -170,7 +170,7 @@ namespace Player.Models
                     File.Delete(audioFilePath);
                 File.Delete(path + "channel_audio.bin");
             }
-            catch (Exception unused) { }
+            catch (Exception) { }
         }
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace Player.Models
                     return ret;
                 }
             }
-            catch (Exception unused) { return null; }
+            catch (Exception) { return null; }
         }
 
         /// <summary>
