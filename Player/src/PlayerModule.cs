@@ -1,4 +1,5 @@
 using Common;
+using Common.Constants;
 using log4net;
 using NAudio;
 using Prism.Events;
@@ -25,7 +26,7 @@ namespace Player
         {
             // The region name must match, exactly, a region the shell registers. Each load builds
             // a fresh view with its own view model.
-            this.regionManager.AddToRegion("PlayerRegion", new PlayerView() { DataContext = new PlayerViewModel() });
+            this.regionManager.AddToRegion(RegionNames.Player, new PlayerView() { DataContext = new PlayerViewModel() });
         }
     }
 }
