@@ -42,7 +42,7 @@ namespace Player.ViewModels
                 SetProperty(ref burstsDrawing, value);
             }
         }
-        protected static readonly new log4net.ILog logger = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+        protected static readonly log4net.ILog logger = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         private IErrorHandlerService error_handler;
         private IArchiverService archiver_service;
