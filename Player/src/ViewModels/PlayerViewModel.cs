@@ -833,8 +833,7 @@ namespace Player.ViewModels
         }
         private int GetCurrentDay()
         {
-            ulong end_time = CurrentBurst.time_end;
-            TimeSpan end_t = TimeSpan.FromMilliseconds(Convert.ToInt64(end_time));
+            TimeSpan end_t = TimeSpan.FromMilliseconds(Convert.ToInt64(CurrentBurst.time_end));
             TimeSpan start_t = TimeSpan.FromMilliseconds(Convert.ToInt64(AudioStart));
             // Counts whole days from the millisecond values themselves. TimeSpan.Days truncates,
             // so an end at 90,000,000 ms (1 day 1 h) and a start at 3,600,000 ms (1 h) give day 1.
