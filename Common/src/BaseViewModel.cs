@@ -31,8 +31,8 @@ namespace Common
             if (!set_services)
             {
                 service_locator = new BasicServiceLocator();
-                EventService = (IEventAggregator) service_locator.GetService<IEventAggregator>();
-                storage = (IStorageService)service_locator.GetService<IStorageService>();
+                EventService = service_locator.GetService<IEventAggregator>();
+                storage = service_locator.GetService<IStorageService>();
 
                 set_services = true;
             }

@@ -26,7 +26,7 @@ namespace Common.Models
 					return session_name_private;
 				}
 				var service_locator = new BasicServiceLocator();
-				storage = (IStorageService)service_locator.GetService<IStorageService>();
+				storage = service_locator.GetService<IStorageService>();
 				var sender_name = storage.GetUserNameFromID(sender_id);
 				var receiver_name = storage.GetUserNameFromID(receiver_id);
 

@@ -26,8 +26,8 @@ namespace Common.Models
 		{
 			log4net.Config.XmlConfigurator.Configure();
 
-			this.errorHandler = (IErrorHandlerService)service_locator.GetService<IErrorHandlerService>();
-			this.EventService = (IEventAggregator)service_locator.GetService<IEventAggregator>();
+			this.errorHandler = service_locator.GetService<IErrorHandlerService>();
+			this.EventService = service_locator.GetService<IEventAggregator>();
 			this.EventService.GetEvent<PendingRequest>().Subscribe(sequence =>
 			{
 				current_sequence = sequence;

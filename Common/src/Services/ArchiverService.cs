@@ -27,7 +27,7 @@ namespace Common.Services
         {
             XmlConfigurator.Configure();
 
-            storage = (IStorageService)service_locator.GetService<IStorageService>();
+            storage = service_locator.GetService<IStorageService>();
             AppRunning = true;
             client = new HttpClient();
             SubscribeToEvents();

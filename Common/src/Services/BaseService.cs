@@ -12,7 +12,7 @@ namespace Common.Services
         protected BaseService()
         {
             service_locator = new BasicServiceLocator();
-            eventService = (IEventAggregator) service_locator.GetService<IEventAggregator>();
+            eventService = service_locator.GetService<IEventAggregator>();
         }
     }
 }

@@ -42,10 +42,10 @@ namespace Common.Services
             // Configure the log
             log4net.Config.XmlConfigurator.Configure();
 
-            file_service = (IFileService)service_locator.GetService<IFileService>();
-            streamer = (IStreamerService)service_locator.GetService<IStreamerService>();
-            storage = (IStorageService)service_locator.GetService<IStorageService>();
-            toast_service = (INotificationService)service_locator.GetService<INotificationService>();
+            file_service = service_locator.GetService<IFileService>();
+            streamer = service_locator.GetService<IStreamerService>();
+            storage = service_locator.GetService<IStorageService>();
+            toast_service = service_locator.GetService<INotificationService>();
             binary_path = storage.GetAudioBinaryPath();
 
             download_tasks = new Queue<(Session, Burst)>();

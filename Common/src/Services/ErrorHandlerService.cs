@@ -23,8 +23,8 @@ namespace Common.Services
         [ImportingConstructor]
         public ErrorHandlerService()
         {
-            storage = (IStorageService)service_locator.GetService<IStorageService>();
-            toast_service = (INotificationService)service_locator.GetService<INotificationService>();
+            storage = service_locator.GetService<IStorageService>();
+            toast_service = service_locator.GetService<INotificationService>();
 
             // Initialize the error timer for missed server responses
             timer.Interval = TimeSpan.FromSeconds(storage.GetServerTimeout());

@@ -22,7 +22,7 @@ namespace Common.Services
         {
             // Configure the log
             log4net.Config.XmlConfigurator.Configure();
-            storage = (IStorageService)service_locator.GetService<IStorageService>();
+            storage = service_locator.GetService<IStorageService>();
         }
 
         /// <summary> 

@@ -27,8 +27,8 @@ namespace Common.Services
             // Configure the log
             log4net.Config.XmlConfigurator.Configure();
 
-            taskService = (ITaskService)service_locator.GetService<ITaskService>();
-            storage = (IStorageService)service_locator.GetService<IStorageService>();
+            taskService = service_locator.GetService<ITaskService>();
+            storage = service_locator.GetService<IStorageService>();
 
             // Initialize the data and audio packet handler
             DataPacketHandler = new ResponsePacketHandler();

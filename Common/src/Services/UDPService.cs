@@ -32,8 +32,8 @@ namespace Common.Services
         public UDPService()
         {
             XmlConfigurator.Configure();
-            storage = (IStorageService)service_locator.GetService<IStorageService>();
-            taskService = (ITaskService)service_locator.GetService<ITaskService>();
+            storage = service_locator.GetService<IStorageService>();
+            taskService = service_locator.GetService<ITaskService>();
             AppRunning = true;
             // A request that gets no datagram back within the interval is sent once more.
             timer.Interval = TimeSpan.FromSeconds(3);
