@@ -103,7 +103,7 @@ namespace Common.Services
             try
             {
                 string proName = ((AssemblyProductAttribute)
-                    (object)Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
+                    Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
                     (typeof(AssemblyProductAttribute)), false)).Product;
                 IniParser.Model.IniData data = parser.ReadFile(proName + ".ini");
                 string save_ip = data["Settings"]["server_ip"];
@@ -309,7 +309,7 @@ namespace Common.Services
                 Properties.Settings.Default.username = s;
                 Properties.Settings.Default.Save();
                 string proName = ((AssemblyProductAttribute)
-                    (object)Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
+                    Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
                     (typeof(AssemblyProductAttribute)), false)).Product;
                 IniParser.Model.IniData data = parser.ReadFile(proName + ".ini");
                 data["Settings"]["username"] = s;
@@ -327,7 +327,7 @@ namespace Common.Services
             this.password = p;
 
             string proName = ((AssemblyProductAttribute)
-                    (object)Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
+                    Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
                     (typeof(AssemblyProductAttribute)), false)).Product;
             IniParser.Model.IniData data = parser.ReadFile(proName + ".ini");
             data["Settings"]["password"] = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(p), null, DataProtectionScope.CurrentUser));
@@ -367,7 +367,7 @@ namespace Common.Services
                 Properties.Settings.Default.server_ip = save_ip;
                 Properties.Settings.Default.Save();
                 string proName = ((AssemblyProductAttribute)
-                    (object)Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
+                    Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
                     (typeof(AssemblyProductAttribute)), false)).Product;
                 IniParser.Model.IniData data = parser.ReadFile(proName + ".ini");
                 data["Settings"]["server_ip"] = save_ip;
@@ -410,7 +410,7 @@ namespace Common.Services
             try
             {
                 string proName = ((AssemblyProductAttribute)
-                    (object)Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
+                    Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
                     (typeof(AssemblyProductAttribute)), false)).Product;
                 IniParser.Model.IniData data = parser.ReadFile(proName + ".ini");
                 data["Settings"]["save_audio"] = save_audio.ToString();
@@ -427,7 +427,7 @@ namespace Common.Services
             try
             {
                 string proName = ((AssemblyProductAttribute)
-                    (object)Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
+                    Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
                     (typeof(AssemblyProductAttribute)), false)).Product;
                 IniParser.Model.IniData data = parser.ReadFile(proName + ".ini");
                 data["Settings"]["save_multifile"] = save_multifile.ToString();
@@ -443,7 +443,7 @@ namespace Common.Services
             {
                 this.audio_path = path;
                 string proName = ((AssemblyProductAttribute)
-                    (object)Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
+                    Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
                     (typeof(AssemblyProductAttribute)), false)).Product;
                 IniParser.Model.IniData data = parser.ReadFile(proName + ".ini");
                 data["Settings"]["audio_path"] = path;
@@ -477,7 +477,7 @@ namespace Common.Services
             {
                 FileIniDataParser parser = new FileIniDataParser();
                 string proName = ((AssemblyProductAttribute)
-                    (object)Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
+                    Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(),
                     (typeof(AssemblyProductAttribute)), false)).Product;
                 IniParser.Model.IniData data = parser.ReadFile(proName + ".ini");
                 return new Language("", data["Language"]["language"]);
