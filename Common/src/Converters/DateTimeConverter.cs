@@ -18,7 +18,6 @@ namespace Common.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            value = (DateTime)value;
             double u; 
             DateTime d = (DateTime)value;
             d = d.ToUniversalTime();

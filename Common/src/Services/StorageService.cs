@@ -537,7 +537,7 @@ namespace Common.Services
 
         public string GetAudioBinaryPath()
         {
-            var path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).ToString();
+            var path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             String binary_path = path + "\\audio\\binary\\";
             if (!System.IO.Directory.Exists(binary_path))
             {

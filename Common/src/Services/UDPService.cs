@@ -42,7 +42,7 @@ namespace Common.Services
                 timer.Stop();
                 ResendPacket();
             };
-            eventService.GetEvent<WindowClosed>().Subscribe((Action)StopService);
+            eventService.GetEvent<WindowClosed>().Subscribe(StopService);
             AppDomain currentDomain = AppDomain.CurrentDomain;
             currentDomain.UnhandledException += new UnhandledExceptionEventHandler(ExceptionHandler);
         }
