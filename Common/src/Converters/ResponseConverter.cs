@@ -10,9 +10,7 @@ namespace Common.Converters
     {
         public T Convert(byte[] response)
         {
-            String temp = Encoding.UTF8.GetString(response);
-            T responsePacket = JsonConvert.DeserializeObject<T>(temp);
-            return responsePacket;
+            return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(response));
         }
     }
 
@@ -20,8 +18,7 @@ namespace Common.Converters
 	{
 		public T Convert(string response)
 		{
-			T responsePacket = JsonConvert.DeserializeObject<T>(response);
-			return responsePacket;
+			return JsonConvert.DeserializeObject<T>(response);
 		}
 	}
 

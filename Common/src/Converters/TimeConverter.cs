@@ -7,10 +7,7 @@ namespace Common.Converters
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            String time = string.Empty;
-            
-            time = TimeSpan.FromMilliseconds(System.Convert.ToInt64(value)).ToString(@"mm\:ss");
-            return time;
+            return TimeSpan.FromMilliseconds(System.Convert.ToInt64(value)).ToString(@"mm\:ss");
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

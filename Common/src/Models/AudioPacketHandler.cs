@@ -34,9 +34,7 @@ namespace Common.Models
         {
             try
             {
-                AudioPacket ap;
-                ap = DLLHelper.GetAudioPacket(bytes);
-                return ap;
+                return DLLHelper.GetAudioPacket(bytes);
             }
             catch (Exception e)
             {

@@ -15,8 +15,7 @@ namespace Common.Models
                 aes.Mode = CipherMode.CBC;
                 aes.IV = new byte[16];
                 var decryptor = aes.CreateDecryptor(aes.Key, aes.IV);
-                var res = decryptor.TransformFinalBlock(encrypted_data, 0, encrypted_data.Length);
-                return res;
+                return decryptor.TransformFinalBlock(encrypted_data, 0, encrypted_data.Length);
 
             }
         }
@@ -30,8 +29,7 @@ namespace Common.Models
                 aes.Mode = CipherMode.CBC;
                 aes.IV = new byte[16];
                 var encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
-                var res = encryptor.TransformFinalBlock(data, 0, data.Length);
-                return res;
+                return encryptor.TransformFinalBlock(data, 0, data.Length);
             }
 
         }

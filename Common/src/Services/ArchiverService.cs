@@ -257,7 +257,7 @@ namespace Common.Services
             try
             {
                 string response = await this.client.GetStringAsync("http://" + storage.GetArchiverIP() + ":" + storage.GetArchiverPort() + "/");
-                bool handled = HandleResponse(response);
+                HandleResponse(response);
             }
             catch (System.Net.WebException exc)
             {
@@ -278,7 +278,7 @@ namespace Common.Services
                     try
                     {
                         string response = await this.client.GetStringAsync("http://" + storage.GetSecondArchiverIP() + ":" + storage.GetArchiverPort() + "/");
-                        bool handled = HandleResponse(response);
+                        HandleResponse(response);
                     }
                     catch (System.Net.WebException ex)
                     {

@@ -101,8 +101,7 @@ namespace Common.Services
             // Invalid characters are removed, not replaced, so distinct names can collapse into
             // the same file name.
             file_name = RemoveInvalidFileNameChars(file_name);
-            string file_path = storage.GetAudioPath() + "\\" + file_name + ".wav";
-            return file_path;
+            return storage.GetAudioPath() + "\\" + file_name + ".wav";
         }
 
         /// <summary>
@@ -115,8 +114,7 @@ namespace Common.Services
                 + "-" + converter.Convert(type, null, null, null) 
                 + "-" + FormatDate(start);
             file_name = RemoveInvalidFileNameChars(file_name);
-            string file_path = storage.GetAudioPath() + "\\" + file_name + ".wav";
-            return file_path;
+            return storage.GetAudioPath() + "\\" + file_name + ".wav";
         }
 
         private static string RemoveInvalidFileNameChars(string name)
