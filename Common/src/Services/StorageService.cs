@@ -66,7 +66,7 @@ namespace Common.Services
             SetServerTimeout(5);
             server_encryption_key = "YOUR_SERVER_NONCE";
             archiver_encryption_key = "YOUR_ARCHIVER_NONCE";
-            encryption_key_end = 2147483647;
+            encryption_key_end = int.MaxValue;
             encryption_key_start = 0;
             FillLanguages();
             InitializeUserSettings();
