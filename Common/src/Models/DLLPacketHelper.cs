@@ -54,7 +54,7 @@ namespace Common.Models
             Marshal.Copy(packetStream, 0, inBuf, packetStream.Length);
             ulong[] sender = new ulong[1];
             int[] decryption = new int[1];
-            int[] decompresedSize = new int[1];
+            int[] decompressedSize = new int[1];
             ulong[] seqID = new ulong[1];
             ulong[] time = new ulong[1];
             ulong[] sessionID = new ulong[1];
@@ -68,7 +68,7 @@ namespace Common.Models
                     {
                         fixed (int* decrypt = decryption)
                         {
-                            fixed (int* decomSize = decompresedSize)
+                            fixed (int* decomSize = decompressedSize)
                             {
                                 fixed (ulong* sequenceID = seqID)
                                 {
