@@ -25,7 +25,7 @@ namespace Common.Models
 
         public void SetEncryptionKeyFromArchiver(byte[] keyFile)
         {
-            int keyptrlen = 0;
+            int keyCount = 0;
 
             if (keyFile.Length < 16)
             {
@@ -33,8 +33,8 @@ namespace Common.Models
             }
             else
             {
-                keyptrlen = keyFile.Length / 32;
-                if (keyptrlen == 16)
+                keyCount = keyFile.Length / 32;
+                if (keyCount == 16)
                 {
                     logger.Info("Audio using default encryption key file (16 keys only)");
                 }
@@ -42,7 +42,7 @@ namespace Common.Models
 
             IntPtr ptr = Marshal.AllocHGlobal(keyFile.Length);
             Marshal.Copy(keyFile, 0, ptr, keyFile.Length);
-            PacketHandlerDLL.SetEncryptionKey(ptr, keyptrlen);
+            PacketHandlerDLL.SetEncryptionKey(ptr, keyCount);
             Marshal.FreeHGlobal(ptr);
         }
 
