@@ -42,7 +42,7 @@ namespace Common.Helpers
         {
             await Task.Yield();
 
-            string filename1 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp/example.exe");
+            string upgradePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp/example.exe");
 
             using (var client = new WebClient())
             {
@@ -52,12 +52,12 @@ namespace Common.Helpers
                     if (e.Error != null || e.Cancelled)
                         logger.Error("Upgrade download failed: " + e.Error);
                     else
-                        StartProcess(filename1);
+                        StartProcess(upgradePath);
                 });
 
                 try
                 {
-                    client.DownloadFileAsync(new Uri(startPath), filename1);
+                    client.DownloadFileAsync(new Uri(startPath), upgradePath);
                 }
                 catch (Exception e)
                 {
