@@ -128,10 +128,10 @@ namespace Common.Services
             // example 86400000 gives 02-01-1970_00-00-00 UTC before local conversion.
             double millisec = double.Parse(time.ToString());
             TimeSpan fromMilliseconds = TimeSpan.FromMilliseconds(millisec);
-            DateTime yourDate = (new DateTime(1970, 1, 1) + fromMilliseconds).ToLocalTime();
+            DateTime date = (new DateTime(1970, 1, 1) + fromMilliseconds).ToLocalTime();
             // The format has no ':' or '/', so the date is valid in a file name. Second precision
             // means two bursts in the same second get the same path.
-            return yourDate.ToString("dd-MM-yyyy_HH-mm-ss");
+            return date.ToString("dd-MM-yyyy_HH-mm-ss");
         }
 
         /// <summary>
