@@ -126,8 +126,7 @@ namespace Common.Services
         {
             // The value is read as milliseconds since 1970-01-01 UTC and shown in local time. For
             // example 86400000 gives 02-01-1970_00-00-00 UTC before local conversion.
-            double millisec = double.Parse(time.ToString());
-            TimeSpan fromMilliseconds = TimeSpan.FromMilliseconds(millisec);
+            TimeSpan fromMilliseconds = TimeSpan.FromMilliseconds(time);
             DateTime date = (new DateTime(1970, 1, 1) + fromMilliseconds).ToLocalTime();
             // The format has no ':' or '/', so the date is valid in a file name. Second precision
             // means two bursts in the same second get the same path.
