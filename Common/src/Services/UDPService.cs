@@ -55,8 +55,8 @@ namespace Common.Services
         private void ResendPacket()
         {
             byte[] data = Encoding.ASCII.GetBytes(lastPacketSent.GetRequest());
-            int i = socket.Send(data, 0, data.Length, SocketFlags.None);
-            logger.Info("Resent packet  " + i.ToString() + "bytes to server");
+            int sentBytes = socket.Send(data, 0, data.Length, SocketFlags.None);
+            logger.Info("Resent packet  " + sentBytes.ToString() + "bytes to server");
         }
 
         public void BeginReceiveThread()
@@ -70,8 +70,8 @@ namespace Common.Services
             packet.SetSequenceNum(GetSequenceNum());
             lastPacketSent = packet;
             byte[] data = Encoding.ASCII.GetBytes(packet.GetRequest());
-            int i = socket.Send(data, 0, data.Length, SocketFlags.None);
-            logger.Info("Sent " + i.ToString() + " to server");
+            int sentBytes = socket.Send(data, 0, data.Length, SocketFlags.None);
+            logger.Info("Sent " + sentBytes.ToString() + " to server");
             timer.Start();
         }
         public void Receive()
