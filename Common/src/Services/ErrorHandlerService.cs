@@ -151,12 +151,12 @@ namespace Common.Services
             });
         }
 
-        public void HandleError(string r)
+        public void HandleError(string reason)
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
                 ErrorView error = new ErrorView();
-                error.error.Text = r;
+                error.error.Text = reason;
                 error.ShowDialog();
             });
         }
