@@ -40,6 +40,6 @@ namespace Common.Interfaces
         /// <summary>
         /// The tuple holds three strings for one message.
         /// </summary>
-        void DisplayMessage((string, string, string) obj);
+        void DisplayMessage((string, string, string) message);
     }
 }

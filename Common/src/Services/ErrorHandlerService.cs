@@ -96,7 +96,7 @@ namespace Common.Services
         /// Stops the timer first so a pending timeout does not open a second dialog over this one.
         /// Items are title, error text and suggested action.
         /// </summary>
-        public void DisplayMessage((string, string, string) obj)
+        public void DisplayMessage((string, string, string) message)
         {
             timer.Stop();
             // Marshals to the UI thread because the events may be raised from the response thread;
@@ -104,9 +104,9 @@ namespace Common.Services
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
                 ErrorView error = new ErrorView();
-                error.title.Text = obj.Item1;
-                error.error.Text = obj.Item2;
-                error.action.Text = obj.Item3;
+                error.title.Text = message.Item1;
+                error.error.Text = message.Item2;
+                error.action.Text = message.Item3;
                 error.ShowDialog();
             });
         }
