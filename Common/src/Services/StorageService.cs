@@ -218,11 +218,11 @@ namespace Common.Services
 
         public void SaveUsers(List<User> u, bool addData)
         {
-            foreach (var d in u) { if (d.user_name != null && d.user_name.Length == 0) { d.user_name = d.user_id.ToString(); } }
+            foreach (var user in u) { if (user.user_name != null && user.user_name.Length == 0) { user.user_name = user.user_id.ToString(); } }
 
             if (users != null & addData)
             {
-                foreach (var t in u) { users.Add(t); }
+                foreach (var user in u) { users.Add(user); }
             }
             else
             {
