@@ -23,16 +23,16 @@ namespace Common.Models
         public unsafe static extern void DecompressAudio(IntPtr streamArray, byte* out_audio, ulong* sessionID, ulong* senderID, ulong* seqId, ulong* time, int* size, int* is_encrypted);
 
         /// <summary>
-        /// keyCount gives how many key bytes are read from streamArray.
+        /// keyCount gives how many keys are read from keys.
         /// </summary>
         [DllImport("PacketHandler.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void SetEncryptionKey(IntPtr streamArray, int keyCount);
+        public static extern void SetEncryptionKey(IntPtr keys, int keyCount);
 
         /// <summary>
-        /// out_audio must point to a buffer large enough for the output; the int returned is the
+        /// out_key must point to a buffer large enough for the output; the int returned is the
         /// native result.
         /// </summary>
         [DllImport("OpenSSLEncypt.dll", CallingConvention = CallingConvention.Cdecl)]
-        public unsafe static extern int encrypt(IntPtr streamArray, byte* out_audio);
+        public unsafe static extern int encrypt(IntPtr password, byte* out_key);
     }
 }
