@@ -10,21 +10,21 @@ namespace Common.Models
 {
     public class Session : INotifyPropertyChanged
     {
-        private string sn;
-        private double dur;
-        private SESSION_TYPE st;
+        private string _session_name;
+        private double _duration;
+        private SESSION_TYPE _session_type;
         private bool has_more_data;
         public string session_name 
 		{ 
 			get
 			{
-				return sn;
+				return _session_name;
 			}
 			set
 			{
-				if (sn != value)
+				if (_session_name != value)
 				{
-					sn = value;
+					_session_name = value;
 					NotifyPropertyChanged("session_name");
 				}
 			}
@@ -40,13 +40,13 @@ namespace Common.Models
         {
             get
             {
-                return dur;
+                return _duration;
             }
             set
             {
-                if (dur != value)
+                if (_duration != value)
                 {
-                    dur = value;
+                    _duration = value;
                     NotifyPropertyChanged("duration");
                 }
             }
@@ -55,13 +55,13 @@ namespace Common.Models
         {
             get
             {
-                return st;
+                return _session_type;
             }
             set
             {
-                if (st != value)
+                if (_session_type != value)
                 {
-                    st = value;
+                    _session_type = value;
                     NotifyPropertyChanged("session_type");
                 }
             }
