@@ -1,4 +1,5 @@
 using Common;
+using Common.Constants;
 using Prism;
 using Prism.Events;
 using Prism.Regions;
@@ -20,7 +21,7 @@ namespace ParameterSelection
         {
             // Each registration builds a new SessionsViewModel as the view's DataContext, so the
             // tab never shares view-model state with another instance.
-            regionManager.AddToRegion("TabsRegion", new SessionsView()
+            regionManager.AddToRegion(RegionNames.Tabs, new SessionsView()
             {
                 DataContext = new SessionsViewModel()
             });
